@@ -1,0 +1,2 @@
+using Steamworks;
+using UnityEngine;
