@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using Steamworks;
 
-public delegate void OnRankUpdated(int newRank, int isGreater);
 
 public class AvatarPanel : MonoBehaviour {
 	public UIPanel panel;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Steamworks;
 using UnityEngine;
 
-public delegate void OnLobbyTimer(LobbyTimerType timerType);
 
 public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceiver
 {
@@ -3194,7 +3193,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 		}
 	}
 
-	private void OnLumberjackDied(int playerId, TimbermanDeadType deadType = TimbermanDeadType.ByWire)
+	private void OnLumberjackDied(int playerId, TimbermanDeadType deadType)
 	{
 		if (playerId == 0 && deadType != TimbermanDeadType.ByPoints)
 		{
@@ -3473,7 +3472,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 					if (this.joinLobbyFromSingle)
 					{
 						this.joinLobbyFromSingle = false;
-						this.singleLobbyPanel.GameFound();
+						this.singleLobbyPanel.GameFound(foundLobby);
 					}
 					else
 					{

@@ -341,7 +341,7 @@ public class MultiplayerScene : MonoBehaviour {
     /// Centred text gets a width of 20 at (0,4). Side text gets a width of 10 at (6.5,3). An empty
     /// or null message also dismisses the gray panel, and any other message brings it in.
     /// </summary>
-    public void ChangeStatusMsg(string msg, bool onCenter)
+    public void ChangeStatusMsg(string msg, bool onCenter = true)
     {
         if (statusMsg != null)
         {
@@ -353,7 +353,7 @@ public class MultiplayerScene : MonoBehaviour {
             else
             {
                 statusMsg.maxWidth = 10f;
-                Vector3 pos = new Vector3(6.5f, GameEngine.TimbermillMode == TimbermillGameMode.Default ? 3 : 3, -1);
+                Vector3 pos = new Vector3(6.5f, GameEngine.TimbermillMode == TimbermillGameMode.None ? 3 : 3, -1);
                 statusMsg.transform.localPosition = pos;
             }
         }
@@ -969,7 +969,7 @@ public class MultiplayerScene : MonoBehaviour {
     public void UpdatePlayNowState()
     {
         if(GameEngine.Instance.mode != GameMode.NetworkMultiplayer ||
-           GameEngine.TimbermillMode == TimbermillGameMode.Default ||
+           GameEngine.TimbermillMode == TimbermillGameMode.None ||
            !multiManager.ImServer ||
             multiManager.CurrentRound > 0)
         {

@@ -99,7 +99,7 @@ public class StripeManagerMulti : MonoBehaviour {
 
   public virtual void HandleTreeCut(PlayerId playerId, bool imServer)
   {
-    if (playerId == PlayerId.Player1)
+    if (playerId == PlayerId.One)
     {
       // Player1's chops push energy toward 1, where player 1 loses, so every other player's chop
       // pushes it back toward 0.

@@ -1,0 +1,16 @@
+public enum GameMode
+{
+	SinglePlayer,
+	LocalMultiplayer,
+	NetworkMultiplayer
+}
+
+public enum GamePlatform
+{
+	SteamPC
+}
+
+public enum GameSkin
+{
+	Normal
+}
