@@ -141,7 +141,7 @@ public static class Program
 		var sprite = go.GetComponent<SpriteText>();
 		var mesh = go.GetComponent<TextMesh>();
 		var text = sprite != null ? sprite.Text : mesh != null && go.transform.parent?.GetComponent<TextOutline>() == null ? mesh.text : null;
-		if (!string.IsNullOrEmpty(text))
+		if (!string.IsNullOrWhiteSpace(text))
 			texts.Append(go.name).Append(": ").Append(text.Replace("\n", " ")).Append('\n');
 		for (int i = 0; i < go.transform.childCount; i++)
 			Walk(go.transform.GetChild(i).gameObject, panels, texts);

@@ -41,9 +41,7 @@ public static class Scene
 
 	static UIButton Button(string name, Transform parent, string label)
 	{
-		var b = Add<UIButton>(name, parent);
-		Text(name + "Label", b.transform, label);
-		return b;
+		return Text(name, parent, label).gameObject.AddComponent<UIButton>();
 	}
 
 	static TextMesh Name(string name, Transform parent)
@@ -285,19 +283,19 @@ public static class Scene
 		// Options with the resolution changer, the apply countdown, the reset question and the help.
 		var options = panel(PanelId.OptionsPanel).gameObject.AddComponent<OptionsPanel>();
 		var res = options.gameObject.AddComponent<ResolutionChanger>();
-		Func<string, UIButton> optionButton = n => Button(n, options.transform, n);
+		Func<string, string, UIButton> optionButton = (n, label) => Button(n, options.transform, label);
 		options.optionsPanel = panel(PanelId.OptionsPanel);
 		options.audioSource = engine.musicSource;
-		options.turnMusicOnButton = optionButton("MusicOn");
-		options.turnMusicOffButton = optionButton("MusicOff");
-		options.turnAudioOnButton = optionButton("SoundOn");
-		options.turnAudioOffButton = optionButton("SoundOff");
-		options.backButton = optionButton("Back");
-		options.resetButton = optionButton("ResetSkill");
-		options.searchMultiButton = new[] { optionButton("SearchInSingleOff"), optionButton("SearchInSingleOn") };
-		options.applyButton = res.applyButton = optionButton("Apply");
-		options.resButtons = res.resButtons = new[] { optionButton("PreviousResolution"), optionButton("NextResolution") };
-		options.windownedButton = res.windownedButton = new[] { optionButton("FullScreen"), optionButton("Windowed") };
+		options.turnMusicOnButton = optionButton("MusicOn", "Music: off");
+		options.turnMusicOffButton = optionButton("MusicOff", "Music: on");
+		options.turnAudioOnButton = optionButton("SoundOn", "Sound: off");
+		options.turnAudioOffButton = optionButton("SoundOff", "Sound: on");
+		options.backButton = optionButton("Back", "Back");
+		options.resetButton = optionButton("ResetSkill", "Reset skill");
+		options.searchMultiButton = new[] { optionButton("SearchInSingleOff", "Search in single: on"), optionButton("SearchInSingleOn", "Search in single: off") };
+		options.applyButton = res.applyButton = optionButton("Apply", "Apply");
+		options.resButtons = res.resButtons = new[] { optionButton("PreviousResolution", "<"), optionButton("NextResolution", ">") };
+		options.windownedButton = res.windownedButton = new[] { optionButton("FullScreen", "Windowed"), optionButton("Windowed", "Full screen") };
 		options.resChanger = res;
 		res.optionsPanel = options;
 		res.resolutionText = Text("Resolution", options.transform);
@@ -311,10 +309,10 @@ public static class Scene
 		var gameOptions = panel(PanelId.MenuOptionsPanel).gameObject.AddComponent<GameOptionsPanel>();
 		gameOptions.optionsPanel = panel(PanelId.MenuOptionsPanel);
 		gameOptions.audioSource = engine.musicSource;
-		gameOptions.turnMusicOnButton = Button("GameMusicOn", gameOptions.transform, "MusicOn");
-		gameOptions.turnMusicOffButton = Button("GameMusicOff", gameOptions.transform, "MusicOff");
-		gameOptions.turnAudioOnButton = Button("GameSoundOn", gameOptions.transform, "SoundOn");
-		gameOptions.turnAudioOffButton = Button("GameSoundOff", gameOptions.transform, "SoundOff");
+		gameOptions.turnMusicOnButton = Button("GameMusicOn", gameOptions.transform, "Music: off");
+		gameOptions.turnMusicOffButton = Button("GameMusicOff", gameOptions.transform, "Music: on");
+		gameOptions.turnAudioOnButton = Button("GameSoundOn", gameOptions.transform, "Sound: off");
+		gameOptions.turnAudioOffButton = Button("GameSoundOff", gameOptions.transform, "Sound: on");
 		gameOptions.backButton = Button("GameBack", gameOptions.transform, "Back");
 		var help = panel(PanelId.HelpPanel).gameObject.AddComponent<HelpPanel>();
 		help.nextBtn = Button("HelpNext", help.transform, "Next");
