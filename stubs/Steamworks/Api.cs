@@ -25,13 +25,18 @@ namespace Steamworks
 
 		static double Now { get { return UnityEngine.Time.realtimeSinceStartup; } }
 
-		/// <summary>Signs in the user STEAM_STANDIN_USER (default 1) named STEAM_STANDIN_NAME (default "Player").</summary>
+		/// <summary>
+		/// Signs in the user STEAM_STANDIN_USER (default 1) named STEAM_STANDIN_NAME (default "Player"). A
+		/// number below 2^32 is an account number, made a 64-bit id as Steam does for individual accounts.
+		/// </summary>
 		public static bool Init()
 		{
 			var env = Environment.GetEnvironmentVariables();
 			Store.dir = env["STEAM_STANDIN_DIR"] as string ?? Path.Combine(Path.GetTempPath(), "steam-standin");
 			if (!ulong.TryParse(env["STEAM_STANDIN_USER"] as string ?? "1", out me) || me == 0)
 				return false;
+			if (me <= uint.MaxValue)
+				me += 76561197960265728UL;
 			name = env["STEAM_STANDIN_NAME"] as string ?? "Player";
 			Directory.CreateDirectory(Store.dir);
 			Store.Update(s => s.users[me] = new SignedIn { pid = Environment.ProcessId, name = name });
