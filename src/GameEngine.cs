@@ -789,7 +789,7 @@ public class GameEngine : MonoBehaviour
 
 	public int LastRank
 	{
-		get { return MyProfilePrefs.GetInt("timber_lastRank", -1); }
+		get { return MyProfilePrefs.GetInt("timber_lastRank", 0); }
 		set { MyProfilePrefs.SetInt("timber_lastRank", value); }
 	}
 
@@ -829,7 +829,7 @@ public class GameEngine : MonoBehaviour
 	{
 		MultiplayerScene.Set_TotalMatches_SKILL(0);
 		MyProfilePrefs.SetFloat("s_timber_winsSkill", 0f);
-		LastRank = -1;
+		LastRank = 0;
 		int skill = UpdatePlayerSkill();
 		Platform.Current.ReportScore(LeaderboardID.leaderboards_skill, skill, null, true);
 		avatarPanel.UpdateRank(LastRank, 0);

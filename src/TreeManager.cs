@@ -53,6 +53,7 @@ public class TreeManager : MonoBehaviour
 	{
 		foreach (var piece in pieces)
 		{
+			piece.SetActive(false);
 			Destroy(piece);
 		}
 		pieces.Clear();

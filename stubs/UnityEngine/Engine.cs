@@ -104,19 +104,18 @@ namespace UnityEngine
 		public static void PressKey(KeyCode key) { Input.keys.Add(key); }
 		public static void SetAxis(string name, float value) { Input.axes[name] = value; }
 
+		/// <summary>
+		/// The first call records the static fields of the assemblies that use the engine (loading them
+		/// first, so none has run yet); later calls put those values back.
+		/// </summary>
 		static void RestoreStatics()
 		{
-			var stubs = typeof(Engine).Assembly;
-			var fields = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(stubs).Assemblies
-				.Where(a => a != stubs && a.GetReferencedAssemblies().Any(n => n.Name == stubs.GetName().Name))
-				.SelectMany(a => a.GetTypes())
-				.Where(t => !t.ContainsGenericParameters)
-				.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-				.Where(f => !f.IsLiteral && !f.IsInitOnly);
 			if (initialStatics == null)
 			{
 				initialStatics = new Dictionary<FieldInfo, object>();
-				foreach (var f in fields)
+				foreach (var f in GameAssemblies().SelectMany(a => a.GetTypes()).Where(t => !t.ContainsGenericParameters)
+					.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+					.Where(f => !f.IsLiteral && !f.IsInitOnly))
 					initialStatics[f] = f.GetValue(null);
 			}
 			else
@@ -124,6 +123,22 @@ namespace UnityEngine
 				foreach (var pair in initialStatics)
 					pair.Key.SetValue(null, pair.Value);
 			}
+		}
+
+		static List<Assembly> GameAssemblies()
+		{
+			var stubs = typeof(Engine).Assembly;
+			var context = System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(stubs);
+			Func<Assembly, bool> usesEngine = a => a != stubs && a.GetReferencedAssemblies().Any(n => n.Name == stubs.GetName().Name);
+			var found = context.Assemblies.Where(usesEngine).ToList();
+			for (int i = 0; i < found.Count; i++)
+				foreach (var name in found[i].GetReferencedAssemblies())
+				{
+					var referenced = context.LoadFromAssemblyName(name);
+					if (usesEngine(referenced) && !found.Contains(referenced))
+						found.Add(referenced);
+				}
+			return found;
 		}
 
 		internal static IEnumerable<Behaviour> Live()
