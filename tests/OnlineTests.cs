@@ -13,11 +13,10 @@ public class OnlineTests
 		GameInstance.Run(0.5f, ann, bob);
 		Assert.Contains("Status: Game not found!", ann.Show());
 		GameInstance.Run(2, ann, bob);
-		Assert.Contains("Status: Waiting for opponent.", ann.Show());
+		Assert.Contains("Status: Waiting for opponent", ann.Show());
 		bob.Execute("call MultiplayerScene.QuickPlay");
 		GameInstance.Run(1, ann, bob);
-		Assert.Contains("Opponent2Name: Bob", ann.Show());
-		Assert.Contains("OpponentPanel_2", ann.Show());
+		Assert.Matches(@"OpponentPanel_\d[\s\S]*Opponent\dName: Bob", ann.Show());
 		GameInstance.Run(3, ann, bob);
 		return (ann, bob);
 	}
@@ -64,5 +63,103 @@ public class OnlineTests
 		Assert.Contains("WinLose2: You lose", ann.Show());
 		Assert.Contains("WinLose2: You win", bob.Show());
 		Assert.Contains("MatchOver: Game over", bob.Show());
+	}
+
+	[Fact]
+	public void LeavingTellsTheOtherWhoWaitsAgain()
+	{
+		var (ann, bob) = JoinedLobby();
+		bob.Execute("call MultiplayerScene.LeaveLobby");
+		GameInstance.Run(2, ann, bob);
+		Assert.Contains("Status: Waiting for opponent.", ann.Show());
+		Assert.Contains("Slot4Name: Empty", ann.Show());
+		Assert.Contains("Panels: MultiplayerPanel, TitlePanel", bob.Show());
+	}
+
+	[Fact]
+	public void InvitedFriendJoinsTheFriendsOnlyLobby()
+	{
+		TestGame.NewSteamFolder();
+		var ann = new GameInstance(1, "Ann");
+		var bob = new GameInstance(2, "Bob");
+		var carl = new GameInstance(3, "Carl");
+		GameInstance.Run(1, ann, bob, carl);
+		ann.Execute("call MultiplayerScene.InviteFriend");
+		carl.Execute("call MultiplayerScene.QuickPlay");
+		GameInstance.Run(4, ann, bob, carl);
+		Assert.Contains("Slot4Name: Bob", ann.Show());
+		Assert.Contains("Slot4Name: Ann", bob.Show());
+		Assert.DoesNotContain("Slot4Name: Ann", carl.Show());
+	}
+
+	[Fact]
+	public void GameFoundWhilePlayingAloneIsJoinedOnRequest()
+	{
+		TestGame.NewSteamFolder();
+		var ann = new GameInstance(1, "Ann");
+		var bob = new GameInstance(2, "Bob");
+		GameInstance.Run(1, ann, bob);
+		ann.Execute("call GameEngine.set_SearchGameInSingle 1");
+		ann.Execute("key RightArrow");
+		GameInstance.Run(1, ann, bob);
+		Assert.Contains("SingleLobbyMessage: Game not found!", ann.Show());
+		bob.Execute("call MultiplayerScene.CreateLobby");
+		GameInstance.Run(2, ann, bob);
+		ann.Execute("call GameEngine.restartGame");
+		GameInstance.Run(1, ann, bob);
+		Assert.Contains("SingleLobbyMessage: Game found!", ann.Show());
+		ann.Execute("call SingleLobbyPanel.JoinGame");
+		GameInstance.Run(2, ann, bob);
+		Assert.Contains("Slot4Name: Bob", ann.Show());
+		Assert.Contains("Slot4Name: Ann", bob.Show());
+	}
+
+	/// <summary>
+	/// Two players in the four-player edition: the empty slots are filled with dead players, so a round
+	/// ends with the first death, and the match ends at three wins.
+	/// </summary>
+	[Fact]
+	public void FourPlayerMatchFillsEmptySlotsAndEndsAtThreeWins()
+	{
+		var (ann, bob) = JoinedLobby("--players", "4");
+		ann.Execute("call Shop.SelectTimber");
+		bob.Execute("call Shop.SelectTimber");
+		GameInstance.Run(1, ann, bob);
+		Assert.Contains("StripeFourPoints4", ann.Show());
+		ann.Execute("call MultiplayerScene.PlayNow");
+		GameInstance.Run(2.5f, ann, bob);
+		Assert.Contains("RoundNumber: 1", bob.Show());
+		GameInstance.Run(3, ann, bob);
+		for (int round = 1; round <= 5; round++)
+		{
+			Dies(round % 2 == 1 ? ann : bob, ann, bob);
+			Assert.Contains("EndMultiplayerFourPanel", ann.Show());
+			Assert.Equal(round == 5, bob.Show().Contains("MatchOver: Game over"));
+			if (round < 5)
+			{
+				ann.Execute("call MultiplayerScene.ToggleReadyEndPanel");
+				bob.Execute("call MultiplayerScene.ToggleReadyEndPanel");
+				GameInstance.Run(7, ann, bob);
+			}
+		}
+		Assert.Contains("Wins1: 3/3", bob.Show());
+		Assert.Contains("Wins2: 2/3", bob.Show());
+		Assert.Contains("WinLose1: You win", bob.Show());
+	}
+
+	[Fact]
+	public void KickTimerCountsDownForTheUnreadyPlayerAndStartsTheNextRound()
+	{
+		var (ann, bob) = JoinedLobby();
+		ann.Execute("call Shop.SelectTimber");
+		bob.Execute("call Shop.SelectTimber");
+		GameInstance.Run(6, ann, bob);
+		Dies(ann, ann, bob);
+		ann.Execute("call MultiplayerScene.ToggleReadyEndPanel");
+		GameInstance.Run(0.5f, ann, bob);
+		Assert.Contains("Slot4Timer: 09:", ann.Show());
+		Assert.Contains("Slot1Timer: 09:", bob.Show());
+		GameInstance.Run(12, ann, bob);
+		Assert.Contains("RoundNumber: 2", bob.Show());
 	}
 }
