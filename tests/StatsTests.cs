@@ -1,0 +1,108 @@
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using UnityEngine;
+using Xunit;
+
+public class StatsTests
+{
+	static void StartAs(ulong user, string name)
+	{
+		TestGame.SignIn(user, name);
+		TestGame.Start();
+		TestGame.Run(1);
+	}
+
+	[Fact]
+	public void SkillComesFromRatedMatchesAndWeighsWinsBySkillDifference()
+	{
+		TestGame.NewSteamFolder();
+		StartAs(1, "Ann");
+		var engine = GameEngine.Instance;
+		Assert.Equal(-1, engine.UpdatePlayerSkill());
+		MultiplayerScene.Set_TotalMatches_SKILL(1);
+		Assert.Equal(0, engine.UpdatePlayerSkill());
+		engine.IncreaseMultiWins(2, 0);
+		Assert.Equal(1000, engine.UpdatePlayerSkill());
+		MultiplayerScene.Set_TotalMatches_SKILL(2);
+		Assert.Equal(500, engine.UpdatePlayerSkill());
+		engine.IncreaseMultiWins(2, -400);
+		Assert.Equal(1200, engine.UpdatePlayerSkill());
+		engine.IncreaseMultiWins(2, 400);
+		Assert.Equal(1500, engine.UpdatePlayerSkill());
+		Assert.Equal(1500, engine.LastSkill);
+	}
+
+	[Fact]
+	public void UploadedRankReachesTheAvatarPanelAndTheEndPanel()
+	{
+		TestGame.NewSteamFolder();
+		StartAs(2, "Bob");
+		MultiplayerScene.Set_TotalMatches_SKILL(1);
+		GameEngine.Instance.IncreaseMultiWins(1, 0);
+		GameEngine.Instance.UpdatePlayerSkill(true);
+		TestGame.Run(0.5f);
+		Assert.Contains("PlayerRank: 1", TestGame.Show());
+
+		StartAs(1, "Ann");
+		var engine = GameEngine.Instance;
+		MultiplayerScene.Set_TotalMatches_SKILL(2);
+		engine.IncreaseMultiWins(2, 0);
+		engine.UpdatePlayerSkill(true);
+		TestGame.Run(0.5f);
+		Assert.Contains("PlayerRank: 2", TestGame.Show());
+		Assert.Contains("PlayerSkill: 500", TestGame.Show());
+
+		engine.mode = GameMode.NetworkMultiplayer;
+		engine.BringInEndMultiplayerPanel();
+		TestGame.Run(0.1f);
+		engine.endMuliplayerPanel.lastRankValue = engine.LastRank;
+		engine.IncreaseMultiWins(2, -1000);
+		engine.UpdatePlayerSkill(true);
+		TestGame.Run(0.5f);
+		Assert.Contains("RankChange: +1", TestGame.Show());
+		Assert.Equal(1, engine.LastRank);
+	}
+
+	[Fact]
+	public void CharactersUnlockWhenTheirConditionIsMet()
+	{
+		TestGame.NewSteamFolder();
+		StartAs(1, "Ann");
+		var engine = GameEngine.Instance;
+		int runner = System.Array.FindIndex(engine.lumberjacks, l => l.unlockType == UnlockType.GameRuns);
+		for (int i = 1; i < engine.lumberjacks[runner].unlockValue; i++)
+			engine.IncreaseTimberPlayCount(0);
+		Assert.False(engine.IsUnlocked(runner));
+		engine.CurrentLumber = runner;
+		engine.ValidateCurrentLumberID();
+		Assert.Equal(0, engine.CurrentLumber);
+		engine.IncreaseTimberPlayCount(0);
+		Assert.True(engine.IsUnlocked(runner));
+		Assert.Equal(3, Platform.Current.GetIntUserStat(StatisticID.characters_unlocked));
+
+		int climber = System.Array.FindIndex(engine.lumberjacks, l => l.unlockType == UnlockType.ClimberType);
+		engine.LastRank = 5;
+		engine.CheckClimberUnlock(7);
+		Assert.False(engine.IsUnlocked(climber));
+		engine.CheckClimberUnlock(3);
+		Assert.True(engine.IsUnlocked(climber));
+	}
+
+	[Fact]
+	public void LeaderboardsAreFoundAfterTheFourthAnswer()
+	{
+		var dir = TestGame.NewSteamFolder();
+		TestGame.Start();
+		Engine.Frame(TestGame.FrameTime);
+		int boards = 0;
+		while (!Platform.Current.LeaderboardsFound)
+		{
+			var state = Path.Combine(dir, "state.json");
+			boards = File.Exists(state) ? JsonDocument.Parse(File.ReadAllText(state)).RootElement.GetProperty("boards").EnumerateObject().Count() : 0;
+			Engine.Frame(TestGame.FrameTime);
+			Assert.True(Time.time < 2);
+		}
+		Assert.Equal(4, boards);
+	}
+}
