@@ -162,4 +162,30 @@ public class OnlineTests
 		GameInstance.Run(12, ann, bob);
 		Assert.Contains("RoundNumber: 2", bob.Show());
 	}
+
+	[Fact]
+	public void VoiceReachesTheOtherMemberUntilItIsTurnedOff()
+	{
+		var mic = System.IO.Path.GetTempFileName();
+		var samples = new byte[11025 * 2];
+		for (int i = 0; i < samples.Length; i += 2)
+			samples[i + 1] = (byte)(i % 64);
+		System.IO.File.WriteAllBytes(mic, samples);
+		System.Environment.SetEnvironmentVariable("STEAM_STANDIN_MIC", mic);
+		try
+		{
+			var (ann, bob) = JoinedLobby();
+			GameInstance.Run(0.5f, ann, bob);
+			Assert.Contains("Slot4Talking: talking", bob.Show());
+			ann.Execute("call GameEngine.set_VoiceChatEnabled false");
+			ann.Execute("call MultiplayerManager.UpdateLobbyVoiceChatState");
+			GameInstance.Run(1, ann, bob);
+			Assert.DoesNotContain("Slot4Talking", bob.Show());
+			Assert.DoesNotContain("Slot4VoiceChat", bob.Show());
+		}
+		finally
+		{
+			System.Environment.SetEnvironmentVariable("STEAM_STANDIN_MIC", null);
+		}
+	}
 }
