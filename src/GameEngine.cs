@@ -21,6 +21,8 @@ public class GameEngine : MonoBehaviour
 
 	public GameMode mode;
 	public State state;
+	/// <summary>The skin settings.txt picks.</summary>
+	public GameSkin skin;
 	public event System.Action envInitialized;
 
 	public MultiplayerScene multiplayerScene;
@@ -106,6 +108,7 @@ public class GameEngine : MonoBehaviour
 	void Awake()
 	{
 		Instance = this;
+		skin = Settings.Skin;
 		edition = TimbermillMode;
 		isMultiForFour = edition != TimbermillGameMode.None;
 		leaveLobbyPosition = leaveLobbyButton.localPosition;
