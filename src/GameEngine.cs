@@ -162,7 +162,10 @@ public class GameEngine : MonoBehaviour
 		}
 	}
 
-	void OnApplicationQuit()
+	/// <summary>
+	/// The scene goes on quit, after every OnApplicationQuit: the profile is saved with what they changed.
+	/// </summary>
+	void OnDestroy()
 	{
 		if (profileLoaded)
 		{

@@ -306,7 +306,7 @@ namespace Steamworks
 					else
 					{
 						foreach (var m in lobby.members)
-							s.Post(m, new LobbyChatUpdate_t { m_ulSteamIDLobby = lobby.id, m_ulSteamIDUserChanged = SteamAPI.me, m_ulSteamIDMakingChange = SteamAPI.me, m_rgfChatMemberStateChange = (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered });
+							s.Post(m, new LobbyChatUpdate_t { m_ulSteamIDLobby = lobby.id, m_ulSteamIDUserChanged = SteamAPI.me, m_rgfChatMemberStateChange = (uint)EChatMemberStateChange.k_EChatMemberStateChangeEntered });
 						lobby.members.Add(SteamAPI.me);
 					}
 				}
@@ -525,7 +525,7 @@ namespace Steamworks
 		static void Received()
 		{
 			profile = Load(ProfilePath);
-			SteamAPI.Post(new UserStatsReceived_t { m_nGameID = GameId, m_eResult = EResult.k_EResultOK, m_steamIDUser = SteamUser.GetSteamID() });
+			SteamAPI.Post(new UserStatsReceived_t { m_nGameID = GameId, m_eResult = EResult.k_EResultOK });
 		}
 
 		public static bool RequestCurrentStats()
@@ -697,7 +697,7 @@ namespace Steamworks
 			int rank = board.Rank(SteamAPI.me);
 			var entries = new List<LeaderboardEntry_t>();
 			for (int r = Math.Max(1, rank + nRangeStart); rank > 0 && r <= Math.Min(sorted.Count, rank + nRangeEnd); r++)
-				entries.Add(new LeaderboardEntry_t { m_steamIDUser = new CSteamID(sorted[r - 1].user), m_nGlobalRank = r, m_nScore = sorted[r - 1].score, m_cDetails = sorted[r - 1].details?.Length ?? 0 });
+				entries.Add(new LeaderboardEntry_t { m_steamIDUser = new CSteamID(sorted[r - 1].user), m_nGlobalRank = r, m_nScore = sorted[r - 1].score });
 			downloads[call.m_SteamAPICall] = entries;
 			SteamAPI.Post(new LeaderboardScoresDownloaded_t { m_hSteamLeaderboard = hSteamLeaderboard, m_hSteamLeaderboardEntries = new SteamLeaderboardEntries_t { m_SteamLeaderboardEntries = call.m_SteamAPICall }, m_cEntryCount = entries.Count }, call);
 			return call;

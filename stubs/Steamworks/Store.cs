@@ -103,7 +103,7 @@ namespace Steamworks
 			if (lobby.owner == user)
 				lobby.owner = lobby.members[0];
 			foreach (var m in lobby.members)
-				Post(m, new LobbyChatUpdate_t { m_ulSteamIDLobby = lobby.id, m_ulSteamIDUserChanged = user, m_ulSteamIDMakingChange = user, m_rgfChatMemberStateChange = (uint)change });
+				Post(m, new LobbyChatUpdate_t { m_ulSteamIDLobby = lobby.id, m_ulSteamIDUserChanged = user, m_rgfChatMemberStateChange = (uint)change });
 		}
 
 		/// <summary>Signs a user out: its peers hear the connection fail, then see it leave its lobbies.</summary>

@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-	public enum RuntimePlatform { WindowsEditor, WindowsPlayer, LinuxPlayer, OSXPlayer, Android }
+	public enum RuntimePlatform { WindowsEditor, WindowsPlayer, LinuxPlayer }
 
 	public static class Application
 	{
@@ -17,7 +17,7 @@ namespace UnityEngine
 
 	public struct Resolution
 	{
-		public int width, height, refreshRate;
+		public int width, height;
 		public override string ToString() { return width + " x " + height; }
 	}
 
@@ -28,15 +28,14 @@ namespace UnityEngine
 		public static bool fullScreen;
 		public static Resolution[] resolutions
 		{
-			get { return new[] { new Resolution { width = 1280, height = 720, refreshRate = 60 }, new Resolution { width = 1600, height = 900, refreshRate = 60 }, new Resolution { width = 1920, height = 1080, refreshRate = 60 } }; }
+			get { return new[] { new Resolution { width = 1280, height = 720 }, new Resolution { width = 1600, height = 900 }, new Resolution { width = 1920, height = 1080 } }; }
 		}
-		public static Resolution currentResolution { get { return current; } }
 		public static int width { get { return current.width; } }
 		public static int height { get { return current.height; } }
 
 		public static void SetResolution(int width, int height, bool fullscreen)
 		{
-			current = new Resolution { width = width, height = height, refreshRate = 60 };
+			current = new Resolution { width = width, height = height };
 			fullScreen = fullscreen;
 		}
 
@@ -111,7 +110,7 @@ namespace UnityEngine
 
 	public struct LayerMask
 	{
-		static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "branch", "lumberHead", "gray" };
+		static readonly string[] names = { "Default", "", "", "", "", "", "", "", "branch", "lumberHead" };
 		public static int NameToLayer(string layerName) { return Array.IndexOf(names, layerName); }
 	}
 
@@ -246,9 +245,9 @@ namespace UnityEngine
 
 	public class MeshRenderer : Renderer { }
 
-	public enum TextAlignment { Left, Center, Right }
-	public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-	public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+	public enum TextAlignment { Left }
+	public enum TextAnchor { UpperLeft }
+	public enum FontStyle { Normal }
 	public class Font : Object { }
 
 	[RequireComponent(typeof(MeshRenderer))]
@@ -370,7 +369,6 @@ namespace UnityEngine
 	{
 		static readonly System.Text.Json.JsonSerializerOptions options = new System.Text.Json.JsonSerializerOptions { IncludeFields = true };
 		public static T FromJson<T>(string json) { return System.Text.Json.JsonSerializer.Deserialize<T>(json, options); }
-		public static string ToJson(object obj) { return System.Text.Json.JsonSerializer.Serialize(obj, obj.GetType(), options); }
 	}
 }
 

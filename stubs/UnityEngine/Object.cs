@@ -54,7 +54,6 @@ namespace UnityEngine
 		}
 
 		public Transform transform { get; private set; }
-		public GameObject gameObject { get { return this; } }
 		public bool activeSelf { get { return selfActive; } }
 		public bool activeInHierarchy { get { return selfActive && (transform.parent == null || transform.parent.gameObject.activeInHierarchy); } }
 
@@ -95,20 +94,6 @@ namespace UnityEngine
 					return c;
 			return null;
 		}
-
-		public T GetComponentInChildren<T>()
-		{
-			var own = GetComponent<T>();
-			if (own != null)
-				return own;
-			foreach (var child in transform.children)
-			{
-				var found = child.gameObject.GetComponentInChildren<T>();
-				if (found != null)
-					return found;
-			}
-			return default(T);
-		}
 	}
 
 	public class Component : Object
@@ -121,9 +106,7 @@ namespace UnityEngine
 		public GameObject gameObject { get { return owner; } }
 		public Transform transform { get { return owner.transform; } }
 		public override string name { get { return owner.name; } set { owner.name = value; } }
-		public string tag { get { return owner.tag; } }
 		public T GetComponent<T>() { return owner.GetComponent<T>(); }
-		public T GetComponentInChildren<T>() { return owner.GetComponentInChildren<T>(); }
 	}
 
 	public class Behaviour : Component
@@ -161,7 +144,6 @@ namespace UnityEngine
 
 		public void StopCoroutine(string methodName) { Engine.StopCoroutines(this, c => c.method == methodName); }
 		public void StopCoroutine(IEnumerator routine) { Engine.StopCoroutines(this, c => c.root == routine); }
-		public void StopCoroutine(Coroutine routine) { Engine.StopCoroutines(this, c => c == routine); }
 		public void StopAllCoroutines() { Engine.StopCoroutines(this, c => true); }
 		public void Invoke(string methodName, float time) { Engine.invokes.Add(new Engine.Invocation { owner = this, method = methodName, time = Time.time + time }); }
 	}

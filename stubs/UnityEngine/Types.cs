@@ -9,7 +9,6 @@ namespace UnityEngine
 	{
 		public float x, y, z;
 		public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-		public Vector3(float x, float y) : this(x, y, 0) { }
 		public static Vector3 zero { get { return new Vector3(0, 0, 0); } }
 		public static Vector3 one { get { return new Vector3(1, 1, 1); } }
 		public static Vector3 operator +(Vector3 a, Vector3 b) { return new Vector3(a.x + b.x, a.y + b.y, a.z + b.z); }
@@ -72,7 +71,6 @@ namespace UnityEngine
 		public static int Max(params int[] values) { return values.Length == 0 ? 0 : values.Max(); }
 		public static float Min(float a, float b) { return a < b ? a : b; }
 		public static int Min(int a, int b) { return a < b ? a : b; }
-		public static float Abs(float f) { return Math.Abs(f); }
 		public static float Clamp(float v, float min, float max) { return v < min ? min : v > max ? max : v; }
 		public static int Clamp(int v, int min, int max) { return v < min ? min : v > max ? max : v; }
 		public static float Clamp01(float v) { return Clamp(v, 0, 1); }
@@ -87,7 +85,6 @@ namespace UnityEngine
 		static System.Random random = new System.Random();
 		public static float Range(float min, float max) { return min + (float)random.NextDouble() * (max - min); }
 		public static int Range(int min, int max) { return max <= min ? min : random.Next(min, max); }
-		public static float value { get { return (float)random.NextDouble(); } }
 	}
 
 	public static class Time
@@ -130,14 +127,7 @@ namespace UnityEngine
 		public static void LogWarningFormat(string format, params object[] args) { Write("Warning", string.Format(format, args)); }
 	}
 
-	public enum KeyCode
-	{
-		None, Backspace, Tab, Return, Escape, Space,
-		Alpha0, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-		A, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-		Keypad0, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
-		UpArrow, DownArrow, RightArrow, LeftArrow
-	}
+	public enum KeyCode { A, D, J, L, Keypad4, Keypad6, RightArrow, LeftArrow }
 
 	/// <summary>Keys and axes the host set for the current frame only.</summary>
 	public static class Input
@@ -145,7 +135,6 @@ namespace UnityEngine
 		internal static HashSet<KeyCode> keys = new HashSet<KeyCode>();
 		internal static Dictionary<string, float> axes = new Dictionary<string, float>();
 		public static bool GetKeyDown(KeyCode key) { return keys.Contains(key); }
-		public static bool GetKey(KeyCode key) { return keys.Contains(key); }
 		public static float GetAxisRaw(string axisName) { return axes.TryGetValue(axisName, out var v) ? v : 0f; }
 
 		internal static void EndFrame()
