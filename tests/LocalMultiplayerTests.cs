@@ -15,9 +15,7 @@ public class LocalMultiplayerTests
 		var tree = GameEngine.Instance.environment.getTreeManager(1);
 		while (tree.lumberJack.isAlive())
 		{
-			int[] sides = Trunk.Sides(tree);
-			bool left = sides[1] != 0 ? sides[1] < 0 : Trunk.SafeSide(tree);
-			Engine.PressKey(left ? KeyCode.A : KeyCode.D);
+			Engine.PressKey(Trunk.DeadlySide(tree) ? KeyCode.A : KeyCode.D);
 			TestGame.Run(0.1f);
 		}
 	}

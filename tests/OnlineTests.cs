@@ -27,12 +27,23 @@ public class OnlineTests
 		dynamic tree = player.Find("GameEngine").environment.getTreeManager(0);
 		for (int i = 0; i < 100 && tree.lumberJack.isAlive(); i++)
 		{
-			int[] sides = Trunk.Sides(tree);
-			bool left = sides[1] != 0 ? sides[1] < 0 : Trunk.SafeSide(tree);
-			player.Execute("key " + (left ? "LeftArrow" : "RightArrow"));
+			player.Execute("key " + (Trunk.DeadlySide(tree) ? "LeftArrow" : "RightArrow"));
 			GameInstance.Run(0.1f, all);
 		}
 		GameInstance.Run(1, all);
+	}
+
+	static void BothChoose(GameInstance ann, GameInstance bob)
+	{
+		ann.Execute("call Shop.SelectTimber");
+		bob.Execute("call Shop.SelectTimber");
+	}
+
+	static void NextRound(GameInstance ann, GameInstance bob)
+	{
+		ann.Execute("call MultiplayerScene.ToggleReadyEndPanel");
+		bob.Execute("call MultiplayerScene.ToggleReadyEndPanel");
+		GameInstance.Run(7, ann, bob);
 	}
 
 	[Fact]
@@ -50,14 +61,12 @@ public class OnlineTests
 		for (int round = 1; round <= 3; round++)
 		{
 			Dies(ann, ann, bob);
-			Assert.True(ann.Show().Contains("Wins4: " + round + "/3"), ann.Show());
+			Assert.Contains("Wins4: " + round + "/3", ann.Show());
 			Assert.Contains("Wins1: " + round + "/3", bob.Show());
 			if (round < 3)
 			{
 				Assert.Contains("RoundOver: Round over", bob.Show());
-				ann.Execute("call MultiplayerScene.ToggleReadyEndPanel");
-				bob.Execute("call MultiplayerScene.ToggleReadyEndPanel");
-				GameInstance.Run(7, ann, bob);
+				NextRound(ann, bob);
 			}
 		}
 		Assert.Contains("WinLose2: You lose", ann.Show());
@@ -122,8 +131,7 @@ public class OnlineTests
 	public void FourPlayerMatchFillsEmptySlotsAndEndsAtThreeWins()
 	{
 		var (ann, bob) = JoinedLobby("--players", "4");
-		ann.Execute("call Shop.SelectTimber");
-		bob.Execute("call Shop.SelectTimber");
+		BothChoose(ann, bob);
 		GameInstance.Run(1, ann, bob);
 		Assert.Contains("StripeFourPoints4", ann.Show());
 		ann.Execute("call MultiplayerScene.PlayNow");
@@ -136,11 +144,7 @@ public class OnlineTests
 			Assert.Contains("EndMultiplayerFourPanel", ann.Show());
 			Assert.Equal(round == 5, bob.Show().Contains("MatchOver: Game over"));
 			if (round < 5)
-			{
-				ann.Execute("call MultiplayerScene.ToggleReadyEndPanel");
-				bob.Execute("call MultiplayerScene.ToggleReadyEndPanel");
-				GameInstance.Run(7, ann, bob);
-			}
+				NextRound(ann, bob);
 		}
 		Assert.Contains("Wins1: 3/3", bob.Show());
 		Assert.Contains("Wins2: 2/3", bob.Show());
@@ -151,8 +155,7 @@ public class OnlineTests
 	public void KickTimerCountsDownForTheUnreadyPlayerAndStartsTheNextRound()
 	{
 		var (ann, bob) = JoinedLobby();
-		ann.Execute("call Shop.SelectTimber");
-		bob.Execute("call Shop.SelectTimber");
+		BothChoose(ann, bob);
 		GameInstance.Run(6, ann, bob);
 		Dies(ann, ann, bob);
 		ann.Execute("call MultiplayerScene.ToggleReadyEndPanel");

@@ -22,4 +22,11 @@ static class Trunk
 		int[] sides = Sides(tree);
 		return sides[0] == 1 || sides[1] == 1;
 	}
+
+	/// <summary>The side a branch will fall on after the chop, if one will; else the safe side.</summary>
+	public static bool DeadlySide(dynamic tree)
+	{
+		int[] sides = Sides(tree);
+		return sides[1] != 0 ? sides[1] < 0 : SafeSide(tree);
+	}
 }
