@@ -140,9 +140,11 @@ public static class Program
 			panels.Add(go.name);
 		var sprite = go.GetComponent<SpriteText>();
 		var mesh = go.GetComponent<TextMesh>();
-		var text = sprite != null ? sprite.Text : mesh != null && go.transform.parent?.GetComponent<TextOutline>() == null ? mesh.text : null;
-		if (!string.IsNullOrWhiteSpace(text))
-			texts.Append(go.name).Append(": ").Append(text.Replace("\n", " ")).Append('\n');
+		var text = sprite != null ? sprite.Text : mesh != null ? mesh.text : null;
+		var line = go.name + ": " + text?.Replace("\n", " ") + "\n";
+		// An outline's eight copies show as one line.
+		if (!string.IsNullOrWhiteSpace(text) && !texts.ToString().EndsWith(line))
+			texts.Append(line);
 		for (int i = 0; i < go.transform.childCount; i++)
 			Walk(go.transform.GetChild(i).gameObject, panels, texts);
 	}
