@@ -76,7 +76,5 @@ public class UIGamepadManager
 {
 	static UIGamepadManager current = new UIGamepadManager();
 	public static UIGamepadManager instance { get { return current; } }
-	public GameObject focused;
-
-	public void HoverFocusTo(GameObject target, bool playSound = true) { focused = target; }
+	public void HoverFocusTo(GameObject target, bool playSound = true) { }
 }

@@ -347,7 +347,6 @@ namespace UnityEngine
 	{
 		public AnimationClip clip;
 		readonly Dictionary<string, AnimationState> states = new Dictionary<string, AnimationState>();
-		public bool isPlaying { get; private set; }
 
 		public AnimationState this[string name]
 		{
@@ -359,7 +358,7 @@ namespace UnityEngine
 			}
 		}
 
-		public bool Play() { isPlaying = clip; return isPlaying; }
+		public bool Play() { return clip; }
 		public void Sample() { }
 	}
 

@@ -154,7 +154,6 @@ namespace UnityEngine
 		Transform parentTransform;
 		public Vector3 localPosition;
 		public Vector3 localScale = Vector3.one;
-		public Quaternion localRotation = Quaternion.identity;
 
 		public Transform parent
 		{
@@ -201,7 +200,6 @@ namespace UnityEngine
 		}
 
 		public Vector3 lossyScale { get { return parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale); } }
-		public Quaternion rotation { get { return localRotation; } set { localRotation = value; } }
 		public int childCount { get { return children.Count; } }
 		public Transform GetChild(int index) { return children[index]; }
 	}
