@@ -86,6 +86,22 @@ public class OnlineTests
 	}
 
 	[Fact]
+	public void QuickPlayJoinsOnlyLobbiesOfItsEdition()
+	{
+		TestGame.NewSteamFolder();
+		var ann = new GameInstance(1, "Ann");
+		var bob = new GameInstance(2, "Bob", "--players", "4");
+		GameInstance.Run(1, ann, bob);
+		ann.Execute("call MultiplayerScene.QuickPlay");
+		GameInstance.Run(3, ann, bob);
+		bob.Execute("call MultiplayerScene.QuickPlay");
+		GameInstance.Run(3, ann, bob);
+		Assert.Contains("Slot4Name: Empty", ann.Show());
+		Assert.Contains("Status: Waiting for opponents.", bob.Show());
+		Assert.Contains("Slot2Name: Empty", bob.Show());
+	}
+
+	[Fact]
 	public void InvitedFriendJoinsTheFriendsOnlyLobby()
 	{
 		TestGame.NewSteamFolder();
