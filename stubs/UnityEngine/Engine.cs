@@ -401,8 +401,8 @@ namespace UnityEngine
 			foreach (var pair in map.ToArray())
 				if (pair.Key is Component src && !(src is Transform))
 					CopyFields(src, (Component)pair.Value, map);
-			copy.transform.localScale = sourceGo.transform.localScale;
-			copy.transform.localPosition = position ?? sourceGo.transform.localPosition;
+			if (position.HasValue)
+				copy.transform.localPosition = position.Value;
 			copy.selfActive = sourceGo.selfActive;
 			copy.hierarchyActive = false;
 			RefreshActive(copy);
@@ -437,8 +437,6 @@ namespace UnityEngine
 				var childCopy = CloneTree(child.gameObject, map);
 				childCopy.selfActive = child.gameObject.selfActive;
 				childCopy.transform.SetParent(go.transform, false);
-				childCopy.transform.localPosition = child.localPosition;
-				childCopy.transform.localScale = child.localScale;
 			}
 			return go;
 		}
