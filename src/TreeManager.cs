@@ -182,9 +182,16 @@ public class TreeManager : MonoBehaviour
 		Replay(msg.direction, msg.strength);
 	}
 
+	/// <summary>
+	/// The message holds its sender's chops: they are replayed unless this is the local player's
+	/// tree, whose death by points the lobby owner sent.
+	/// </summary>
 	public void updateLumberJackDied(PlayerDiedMessage msg)
 	{
-		Replay(msg.direction, msg.strength);
+		if (!isLocalPlayer)
+		{
+			Replay(msg.direction, msg.strength);
+		}
 	}
 
 	private void Replay(byte[] direction, byte[] strength)
@@ -207,8 +214,9 @@ public class TreeManager : MonoBehaviour
 		{
 			GameEngine.Instance.HandleLumberjackDied(id);
 		}
-		else if (isLocalPlayer && networkClient != null)
+		else if (isLocalPlayer && networkClient != null && deadType != TimbermanDeadType.ByPoints)
 		{
+			// A death by points is reported by the stripe, or arrived from the lobby owner.
 			networkClient.LuberjackDied(id, deadType);
 		}
 	}

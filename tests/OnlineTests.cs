@@ -74,6 +74,28 @@ public class OnlineTests
 		Assert.Contains("MatchOver: Game over", bob.Show());
 	}
 
+	/// <summary>Ann chops only safe sides until Bob's stripe runs out: one win for her on both screens.</summary>
+	[Fact]
+	public void RoundWonByPointsIsCountedOnceOnBothScreens()
+	{
+		var (ann, bob) = JoinedLobby();
+		BothChoose(ann, bob);
+		GameInstance.Run(6, ann, bob);
+		dynamic tree = ann.Find("GameEngine").environment.getTreeManager(0);
+		for (int i = 0; i < 40 && tree.lumberJack.isAlive() && !ann.Show().Contains("WinLose"); i++)
+		{
+			ann.Execute("key " + (Trunk.SafeSide(tree) ? "LeftArrow" : "RightArrow"));
+			GameInstance.Run(0.1f, ann, bob);
+		}
+		GameInstance.Run(1, ann, bob);
+		Assert.Contains("Wins1: 1/3", ann.Show());
+		Assert.Contains("Wins4: 0/3", ann.Show());
+		Assert.Contains("Wins1: 0/3", bob.Show());
+		Assert.Contains("Wins4: 1/3", bob.Show());
+		Assert.Contains("WinLose2: You lose", bob.Show());
+		Assert.Contains("StripePoints1: 0", bob.Show());
+	}
+
 	[Fact]
 	public void LeavingTellsTheOtherWhoWaitsAgain()
 	{
@@ -115,6 +137,14 @@ public class OnlineTests
 		Assert.Contains("Slot4Name: Bob", ann.Show());
 		Assert.Contains("Slot4Name: Ann", bob.Show());
 		Assert.DoesNotContain("Slot4Name: Ann", carl.Show());
+		var panels = ann.Show().Split('\n')[0];
+		ann.Execute("call MultiplayerManager.InviteFriend");
+		GameInstance.Run(2, ann, bob, carl);
+		Assert.StartsWith(panels + "\n", ann.Show());
+		bob.Execute("call MultiplayerScene.LeaveLobby");
+		GameInstance.Run(3, ann, bob, carl);
+		Assert.Contains("Panels: MultiplayerPanel, TitlePanel", bob.Show());
+		Assert.Contains("Slot4Name: Carl", ann.Show());
 	}
 
 	[Fact]

@@ -237,13 +237,17 @@ namespace Steamworks
 
 		public static void ActivateGameOverlay(string pchDialog) { OpenOverlay(); }
 
-		/// <summary>Every other signed-in user of the folder receives the invitation as a join request.</summary>
+		/// <summary>
+		/// Every other signed-in user of the folder who is not in the lobby and has not left it receives
+		/// the invitation as a join request.
+		/// </summary>
 		public static void ActivateGameOverlayInviteDialog(CSteamID steamIDLobby)
 		{
 			OpenOverlay();
 			Store.Update(s =>
 			{
-				foreach (var user in s.users.Keys.Where(u => u != SteamAPI.me))
+				s.lobbies.TryGetValue(steamIDLobby.m_SteamID, out var lobby);
+				foreach (var user in s.users.Keys.Where(u => u != SteamAPI.me && (lobby == null || !lobby.members.Contains(u) && !lobby.left.Contains(u))))
 					s.Post(user, new GameLobbyJoinRequested_t { m_steamIDLobby = steamIDLobby, m_steamIDFriend = new CSteamID(SteamAPI.me) });
 			});
 			Console.WriteLine("[Steam] Invitation sent to lobby " + steamIDLobby + " (a friend can also start with +connect_lobby " + steamIDLobby + ")");

@@ -15,6 +15,8 @@ namespace Steamworks
 		public ELobbyType type;
 		public int max;
 		public List<ulong> members = new List<ulong>();
+		/// <summary>Users who were members and left.</summary>
+		public List<ulong> left = new List<ulong>();
 		public Dictionary<string, string> data = new Dictionary<string, string>();
 		public Dictionary<ulong, Dictionary<string, string>> memberData = new Dictionary<ulong, Dictionary<string, string>>();
 	}
@@ -95,6 +97,7 @@ namespace Steamworks
 			if (!lobby.members.Remove(user))
 				return;
 			lobby.memberData.Remove(user);
+			lobby.left.Add(user);
 			if (lobby.members.Count == 0)
 			{
 				lobbies.Remove(lobby.id);
