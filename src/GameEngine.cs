@@ -205,6 +205,10 @@ public class GameEngine : MonoBehaviour
 	public void BringInPanel(PanelId panelId)
 	{
 		panels[(int)panelId].BringIn();
+		if (panelId == PanelId.MenuOptionsPanel && state == State.Playing)
+		{
+			state = State.Pause;
+		}
 		if (!activePanels.Contains(panelId))
 		{
 			activePanels.Add(panelId);
@@ -650,6 +654,8 @@ public class GameEngine : MonoBehaviour
 			handlingInput = false;
 			MyProfilePrefs.SetInt("timber_totalPoints", MyProfilePrefs.GetInt("timber_totalPoints", 0) + points[0]);
 			MyProfilePrefs.SetInt("timber_totalRounds", MyProfilePrefs.GetInt("timber_totalRounds", 0) + 1);
+			setScore(LeaderboardID.leaderboards_topscore, points[0], null);
+			setScore(LeaderboardID.leaderboards_totalchunks, TotalPointsAll, null);
 			DismissPanel(PanelId.InGamePanel);
 			scoreText.Text = points[0].ToString();
 			BringInPanel(PanelId.EndGamePanel);

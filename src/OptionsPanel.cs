@@ -81,7 +81,7 @@ public class OptionsPanel : MonoBehaviour
 	}
     /// <summary>
     /// isRestore changes only the playback state and the GameEngine flag. It leaves the buttons and
-    /// musicOn alone, because RestoreSettings sets the fields itself afterwards.
+    /// musicOn alone.
     /// </summary>
     public void InitMusic(bool isOn, bool isRestore = false)
     {
@@ -229,11 +229,11 @@ public class OptionsPanel : MonoBehaviour
 
         if(this.audioOn != this.prevAudioOn)
         {
-            InitAudio(this.prevAudioOn,true);
+            InitAudio(this.prevAudioOn);
         }
         if(this.musicOn != this.prevMusicOn)
         {
-            InitMusic(this.prevMusicOn,true);
+            InitMusic(this.prevMusicOn);
         }
     
         this.resChanger.RestoreSettings();

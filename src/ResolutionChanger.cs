@@ -113,7 +113,7 @@ public class ResolutionChanger : MonoBehaviour
 
 	public void ApplyNo()
 	{
-		RestoreSettings();
+		optionsPanel.RestoreSettings();
 		SetScreen();
 		GameEngine.Instance.DismissPanel(PanelId.ApplyPanel);
 		optionsPanel.UpdateButtons();

@@ -171,7 +171,7 @@ public class TreeManager : MonoBehaviour
 
 	private bool CanPlay()
 	{
-		return inputAllowed && !TeamUtility.IO.InputAdapter.isOverlay;
+		return inputAllowed && !TeamUtility.IO.InputAdapter.isOverlay && GameEngine.Instance.state != GameEngine.State.Pause;
 	}
 
 	/// <summary>

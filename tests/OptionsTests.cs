@@ -44,12 +44,13 @@ public class OptionsTests
 	}
 
 	[Fact]
-	public void ApplyCountdownRevertsTheResolutionAfterTenSeconds()
+	public void ApplyCountdownRevertsTheResolutionAndTheMusicAfterTenSeconds()
 	{
 		TestGame.NewSteamFolder();
 		StartGame();
 		ShowOptions();
 		Assert.DoesNotContain("NextResolution", TestGame.Show());
+		TestGame.Call("OptionsPanel.TurnMusicOff");
 		TestGame.Call("ResolutionChanger.PrevResolution");
 		TestGame.Call("ResolutionChanger.SetWindowed");
 		TestGame.Call("ResolutionChanger.Apply");
@@ -62,6 +63,9 @@ public class OptionsTests
 		TestGame.Run(1);
 		Assert.Equal(1920, Screen.width);
 		Assert.True(Screen.fullScreen);
+		Assert.True(GameEngine.Instance.playingMusic);
+		Assert.Contains("MusicOff: Music: on", TestGame.Show());
+		Assert.DoesNotContain("Apply: Apply", TestGame.Show());
 		Assert.DoesNotContain("ApplyPanel", TestGame.Show());
 	}
 

@@ -89,6 +89,39 @@ public class StatsTests
 		Assert.True(engine.IsUnlocked(climber));
 	}
 
+	static int Downloaded(LeaderboardID board)
+	{
+		int score = -1;
+		Platform.Current.DownloadLeaderboardEntries(board, 0, 0, entries => score = entries[0].m_nScore);
+		TestGame.Run(0.2f);
+		return score;
+	}
+
+	/// <summary>Two single-player games: the top score keeps the better one, the total chops add up.</summary>
+	[Fact]
+	public void SinglePlayerGamesReportTheirScoreAndTheTotalChops()
+	{
+		TestGame.NewSteamFolder();
+		StartAs(1, "Ann");
+		var scores = new int[2];
+		for (int game = 0; game < 2; game++)
+		{
+			var tree = GameEngine.Instance.environment.getTreeManager(0);
+			for (int i = 0; i < 3 + game * 5; i++)
+				tree.handleTreeHited(Trunk.SafeSide(tree), 1);
+			while (tree.lumberJack.isAlive())
+			{
+				tree.handleTreeHited(Trunk.Sides(tree)[1] == -1, 1);
+				TestGame.Run(0.1f);
+			}
+			scores[game] = GameEngine.Instance.GetPlayerPoints(0);
+			TestGame.Call("GameEngine.restartGame");
+		}
+		TestGame.Run(0.5f);
+		Assert.Equal(System.Math.Max(scores[0], scores[1]), Downloaded(LeaderboardID.leaderboards_topscore));
+		Assert.Equal(scores[0] + scores[1], Downloaded(LeaderboardID.leaderboards_totalchunks));
+	}
+
 	[Fact]
 	public void LeaderboardsAreFoundAfterTheFourthAnswer()
 	{

@@ -66,6 +66,24 @@ public class WoodcuttingTests
 	}
 
 	[Fact]
+	public void InGameOptionsPauseTheChopsUntilTheyAreHidden()
+	{
+		var tree = StartSinglePlayer();
+		Engine.PressKey(Trunk.SafeSide(tree) ? KeyCode.LeftArrow : KeyCode.RightArrow);
+		TestGame.Run(0.1f);
+		TestGame.Call("GameEngine.BringInPanel MenuOptionsPanel");
+		TestGame.Call("GameOptionsPanel.OnShow");
+		Engine.PressKey(Trunk.SafeSide(tree) ? KeyCode.LeftArrow : KeyCode.RightArrow);
+		Engine.SetAxis("Horizontal1", Trunk.SafeSide(tree) ? -1 : 1);
+		TestGame.Run(0.1f);
+		Assert.Equal(1, GameEngine.Instance.GetPlayerPoints(0));
+		TestGame.Call("GameEngine.hideOptions");
+		Engine.PressKey(Trunk.SafeSide(tree) ? KeyCode.LeftArrow : KeyCode.RightArrow);
+		TestGame.Run(0.1f);
+		Assert.Equal(2, GameEngine.Instance.GetPlayerPoints(0));
+	}
+
+	[Fact]
 	public void TreesFromOneSeedGrowAlikeAndReplayedChopsScoreTheSame()
 	{
 		TestGame.NewSteamFolder();
