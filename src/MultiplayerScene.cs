@@ -341,7 +341,7 @@ public class MultiplayerScene : MonoBehaviour {
     /// Centred text gets a width of 20 at (0,4). Side text gets a width of 10 at (6.5,3). An empty
     /// or null message also dismisses the gray panel, and any other message brings it in.
     /// </summary>
-    public void ChangeStatusMsg(string msg, bool onCenter = true)
+    public void ChangeStatusMsg(string msg, bool onCenter = false)
     {
         if (statusMsg != null)
         {

@@ -22,21 +22,28 @@ public class ComponentTests
 		Assert.Equal("(1.00, 2.00, 0.00)", name.transform.GetChild(5).position.ToString());
 	}
 
+	/// <summary>The shipped settings.txt is read without an error; a broken one is reported and gives the normal skin.</summary>
 	[Fact]
-	public void BrokenSettingsFileGivesTheNormalSkin()
+	public void SettingsFileIsReadAndABrokenOneIsReported()
 	{
 		var path = Path.Combine(Application.streamingAssetsPath, "settings.txt");
 		var shipped = File.ReadAllText(path);
+		var log = new StringWriter();
+		var stdout = System.Console.Out;
+		System.Console.SetOut(log);
 		try
 		{
 			Engine.Reset();
 			Assert.Equal(GameSkin.Normal, Settings.Skin);
+			Assert.DoesNotContain("[Error]", log.ToString());
 			File.WriteAllText(path, "{ \"skin\": ");
 			Engine.Reset();
 			Assert.Equal(GameSkin.Normal, Settings.Skin);
+			Assert.Contains("[Error]", log.ToString());
 		}
 		finally
 		{
+			System.Console.SetOut(stdout);
 			File.WriteAllText(path, shipped);
 		}
 	}

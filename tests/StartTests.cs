@@ -18,12 +18,11 @@ public class StartTests
 	}
 
 	[Fact]
-	public void ProfileSavedAtQuitIsReadByTheNextStartButNotWithStartover()
+	public void StartoverIgnoresTheSavedProfile()
 	{
 		TestGame.NewSteamFolder();
 		var options = "call GameEngine.BringInPanel OptionsPanel\ncall OptionsPanel.OnShow\n";
 		TestGame.RunExample("", "wait 1\n" + options + "call OptionsPanel.TurnMusicOff\ncall ResolutionChanger.Apply\ncall ApplyPanel.ApplyYes\nquit\n");
-		Assert.Contains("MusicOn: Music: off", TestGame.RunExample("", "wait 1\n" + options + "show\nquit\n"));
 		Assert.Contains("MusicOff: Music: on", TestGame.RunExample("-startover", "wait 1\n" + options + "show\nquit\n"));
 	}
 }

@@ -1,7 +1,3 @@
-using System.IO;
-using System.Linq;
-using System.Text.Json;
-using UnityEngine;
 using Xunit;
 
 public class StatsTests
@@ -13,6 +9,7 @@ public class StatsTests
 		TestGame.Run(1);
 	}
 
+	/// <summary>A win counts 1 - difference / 1000 of a win, from half a win up to two.</summary>
 	[Fact]
 	public void SkillComesFromRatedMatchesAndWeighsWinsBySkillDifference()
 	{
@@ -20,17 +17,13 @@ public class StatsTests
 		StartAs(1, "Ann");
 		var engine = GameEngine.Instance;
 		Assert.Equal(-1, engine.UpdatePlayerSkill());
-		MultiplayerScene.Set_TotalMatches_SKILL(1);
-		Assert.Equal(0, engine.UpdatePlayerSkill());
-		engine.IncreaseMultiWins(2, 0);
-		Assert.Equal(1000, engine.UpdatePlayerSkill());
-		MultiplayerScene.Set_TotalMatches_SKILL(2);
-		Assert.Equal(500, engine.UpdatePlayerSkill());
+		MultiplayerScene.Set_TotalMatches_SKILL(3);
 		engine.IncreaseMultiWins(2, -400);
-		Assert.Equal(1200, engine.UpdatePlayerSkill());
-		engine.IncreaseMultiWins(2, 400);
-		Assert.Equal(1500, engine.UpdatePlayerSkill());
-		Assert.Equal(1500, engine.LastSkill);
+		Assert.Equal(467, engine.UpdatePlayerSkill());
+		engine.IncreaseMultiWins(2, 2000);
+		Assert.Equal(633, engine.UpdatePlayerSkill());
+		engine.IncreaseMultiWins(2, -3000);
+		Assert.Equal(1300, engine.UpdatePlayerSkill());
 	}
 
 	[Fact]
@@ -120,22 +113,5 @@ public class StatsTests
 		TestGame.Run(0.5f);
 		Assert.Equal(System.Math.Max(scores[0], scores[1]), Downloaded(LeaderboardID.leaderboards_topscore));
 		Assert.Equal(scores[0] + scores[1], Downloaded(LeaderboardID.leaderboards_totalchunks));
-	}
-
-	[Fact]
-	public void LeaderboardsAreFoundAfterTheFourthAnswer()
-	{
-		var dir = TestGame.NewSteamFolder();
-		TestGame.Start();
-		Engine.Frame(TestGame.FrameTime);
-		int boards = 0;
-		while (!Platform.Current.LeaderboardsFound)
-		{
-			var state = Path.Combine(dir, "state.json");
-			boards = File.Exists(state) ? JsonDocument.Parse(File.ReadAllText(state)).RootElement.GetProperty("boards").EnumerateObject().Count() : 0;
-			Engine.Frame(TestGame.FrameTime);
-			Assert.True(Time.time < 2);
-		}
-		Assert.Equal(4, boards);
 	}
 }

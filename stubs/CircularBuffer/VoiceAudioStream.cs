@@ -13,8 +13,6 @@ namespace CircularBuffer
 			buffer = new short[capacity];
 		}
 
-		public int Count { get { return count; } }
-
 		/// <summary>Adds little-endian 16-bit samples; when full, the oldest samples are overwritten.</summary>
 		public void WriteBytes(byte[] data, int offset, int length)
 		{

@@ -47,7 +47,7 @@ public class SpriteText : MonoBehaviour, ITextSource
 	public string Text { get { return text; } set { text = value ?? ""; } }
 	/// <summary>The text without colour tags.</summary>
 	public string PlainText { get { return System.Text.RegularExpressions.Regex.Replace(text, @"\[#[0-9A-Fa-f]{6,8}\]", ""); } }
-	public Color Color { get { return color; } set { color = value; } }
+	public Color Color { set { color = value; } }
 
 	public float GetWidth(string s) { return s.Length * characterSize * transform.lossyScale.x; }
 

@@ -411,7 +411,7 @@ namespace UnityEngine
 
 		static GameObject CloneTree(GameObject source, Dictionary<Object, Object> map)
 		{
-			var go = new GameObject(source.name) { layer = source.layer, tag = source.tag };
+			var go = new GameObject(source.name) { layer = source.layer };
 			go.selfActive = false;
 			go.hierarchyActive = false;
 			map[source] = go;

@@ -114,7 +114,7 @@ namespace UnityEngine
 		public static int NameToLayer(string layerName) { return Array.IndexOf(names, layerName); }
 	}
 
-	public enum CollisionDetectionMode { Discrete, Continuous }
+	public enum CollisionDetectionMode { Discrete }
 
 	public class Rigidbody : Component
 	{
@@ -148,7 +148,7 @@ namespace UnityEngine
 	}
 
 	public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
-	public enum FilterMode { Point, Bilinear }
+	public enum FilterMode { Point }
 
 	/// <summary>A real pixel array; the screen that ReadPixels reads is blank.</summary>
 	public class Texture2D : Texture
@@ -277,7 +277,6 @@ namespace UnityEngine
 		internal PCMReaderCallback reader;
 		internal PCMSetPositionCallback setPosition;
 		public int samples, channels, frequency;
-		public float length { get { return frequency == 0 ? 0 : (float)samples / frequency; } }
 
 		public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
 		{
@@ -373,5 +372,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-	public enum ShadowCastingMode { Off, On }
+	public enum ShadowCastingMode { Off }
 }

@@ -37,7 +37,6 @@ namespace UnityEngine
 		internal bool selfActive = true;
 		internal bool hierarchyActive;
 		public int layer;
-		public string tag = "Untagged";
 
 		public GameObject() : this("New Game Object") { }
 
