@@ -1247,7 +1247,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 						        {
 						            Debug.Log("TimbermanNetworkMessage.PlayerDead: " + ret2.deadType + " playerId: " + deadPlayerId + " = " + ret2.direction.Length);
 						        }
-						        this.multiplayerScene.UpdateLumberJackDied(deadPlayerId, ret2);
+						        this.multiplayerScene.UpdateLumberJackDied(playerId, ret2);
 
 						        this.multiplayerScene.LumberjackDied(deadPlayerId, ret2.deadType);
 						        this.OnLumberjackDied(deadPlayerId, ret2.deadType);

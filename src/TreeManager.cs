@@ -182,16 +182,9 @@ public class TreeManager : MonoBehaviour
 		Replay(msg.direction, msg.strength);
 	}
 
-	/// <summary>
-	/// The message holds its sender's chops: they are replayed unless this is the local player's
-	/// tree, whose death by points the lobby owner sent.
-	/// </summary>
 	public void updateLumberJackDied(PlayerDiedMessage msg)
 	{
-		if (!isLocalPlayer)
-		{
-			Replay(msg.direction, msg.strength);
-		}
+		Replay(msg.direction, msg.strength);
 	}
 
 	private void Replay(byte[] direction, byte[] strength)

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 public class OnlineTests
@@ -94,6 +95,8 @@ public class OnlineTests
 		Assert.Contains("Wins4: 1/3", bob.Show());
 		Assert.Contains("WinLose2: You lose", bob.Show());
 		Assert.Contains("StripePoints1: 0", bob.Show());
+		var annScore = ann.Show().Split('\n').First(line => line.StartsWith("StripePoints1: ")).Substring(15);
+		Assert.Contains("StripePoints2: " + annScore, bob.Show());
 	}
 
 	[Fact]
