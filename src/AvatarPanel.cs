@@ -52,9 +52,9 @@ public class AvatarPanel : MonoBehaviour {
             // Update new score and rank
             if (GameEngine.Instance.LastRank < 0 || (GameEngine.Instance.LastRank >= 0 && leaderboard.m_bScoreChanged != 0))
             {
-                // This is the sign of the new global rank minus the previous one: 1, 0 or -1. A
-                // positive value also saves the profile.
-                int newSkillGreater = leaderboard.m_nGlobalRankNew.CompareTo(leaderboard.m_nGlobalRankPrevious);
+                // This is the sign of the previous global rank minus the new one: 1 for a better
+                // (lower) rank, 0 or -1. A positive value also saves the profile.
+                int newSkillGreater = leaderboard.m_nGlobalRankPrevious.CompareTo(leaderboard.m_nGlobalRankNew);
                 UpdateSkill(leaderboard.m_nScore, newSkillGreater);
 
                 // A global rank of 0 is treated as unknown and keeps the last rank. The unlock

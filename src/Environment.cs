@@ -35,6 +35,7 @@ public class Environment : MonoBehaviour
 	public float singleTreeScreenPositionTreePosition;
 
 	protected int playerCount = 1;
+	private bool raisedForEight = false;
 
 	public int PlayerCount
 	{
@@ -97,17 +98,19 @@ public class Environment : MonoBehaviour
 
 		GameEngine.Instance.InitializeExtraTrees();
 
-		if(playerCount == 8)
+		if((playerCount == 8) != raisedForEight)
 		{
+			raisedForEight = !raisedForEight;
+			float lift = raisedForEight ? 2.5f : -2.5f;
 			Vector3 pos;
 			pos = groundTiles.localPosition;
-			pos.y += 2.5f;
+			pos.y += lift;
 			groundTiles.localPosition = pos;
 
 			for(int i = 0; i < gradient.Length; i++)
 			{
 				pos = gradient[i].localPosition;
-				pos.y += 2.5f;
+				pos.y += lift;
 				gradient[i].localPosition = pos;
 			}
 		}

@@ -78,9 +78,8 @@ public class LocalMultiplayer : MonoBehaviour
 	
 	public void initEnvironmentAndTimber()
 	{
-		// lastEnvironmentID is passed so the randomiser can take the previous pick into account;
-		// it stays -1 here.
-		int envID = GameEngine.Instance.RandomizeEnvironmentIndex (lastEnvironmentID, true);
+		// lastEnvironmentID is passed so the randomiser can avoid repeating the previous pick.
+		int envID = lastEnvironmentID = GameEngine.Instance.RandomizeEnvironmentIndex (lastEnvironmentID, true);
 		
 		// Seed is whole seconds since startup, so two rounds started within the same rounded
 		// second get the same seed.

@@ -2128,7 +2128,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 	{
 		if (!playNow && PlayerCount - deadMembers.Count == connectedPlayers.Count + 1 || playNow && ValidAliveReadyLobbyMembersCount == connectedPlayers.Count + 1)
         {
-            StartCoroutine(DelayStartGame());
+            StartCoroutine("DelayStartGame");
         }
 	}
 
@@ -2490,7 +2490,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 		GameEngine.Instance.playMemberLeft();
 		
 		this.StopOpponentPresentation(steamId);
-		this.StopCoroutine(this.DelayStartGame());
+		this.StopCoroutine("DelayStartGame");
 		this.StopTimer(LobbyTimerType.Search);
 		this.StopTimer(LobbyTimerType.Wait);
 
@@ -3685,7 +3685,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 
 	public bool SendP2PPacketUnreliable(CSteamID steamIDRemote, BaseServerMessage message)
 	{
-		return SendP2PPacket(steamIDRemote, message.ToBytes());
+		return SendP2PPacketUnreliable(steamIDRemote, message.ToBytes());
 	}
 
 	public bool SendP2PPacketUnreliable(CSteamID steamIDRemote, byte[] data)

@@ -110,6 +110,7 @@ public class OpponentPanel : MonoBehaviour
 
 	public void StopPresentation()
 	{
+		StopCoroutine("OpponentPresentation");
 		GameEngine.Instance.DismissPanel(this.panelId);
 		isPlaying = false;
 	}

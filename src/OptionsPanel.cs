@@ -327,7 +327,7 @@ public class OptionsPanel : MonoBehaviour
     }
     /// <summary>
     /// Rebuilds gamepad neighbour links, since only one of each on/off button pair is active. It
-    /// must run after every toggle. resChanger must be non-null here.
+    /// must run after every toggle. Without resChanger the first windowed button is linked.
     /// </summary>
     public void UpdateButtons(bool hoverAudio = false)
 	{
@@ -354,7 +354,7 @@ public class OptionsPanel : MonoBehaviour
 
 		UIButton searchButton = this.windownedButton[0];
 
-		if (!this.resChanger.IsWindowned)
+		if (this.resChanger != null && !this.resChanger.IsWindowned)
 			searchButton = this.windownedButton[1];
 
 		UIButton finalButton = this.searchMultiButton[0];

@@ -275,6 +275,7 @@ public class SteamNetwork
 		{
 			Debug.Log( e.Message );
 		}
+		UnityEngine.Object.Destroy( friendAvatar );
 		return null;
 	}
 

@@ -10,6 +10,7 @@ public class VoiceChatMember : MonoBehaviour
 	public EP2PSessionError lastError;
 	public CSteamID clientID;
 	public bool audioSourceEnabled;
+	private bool memberAudioEnabled;
 	public bool isMemberActive;
 	protected float LastTimeTalked;
 	public const int FREQUENCY = 11000;
@@ -127,7 +128,7 @@ public class VoiceChatMember : MonoBehaviour
 		}
 		clientID = steamID;
 		lastError = EP2PSessionError.k_EP2PSessionErrorTimeout;
-		audioSourceEnabled = allowSpeak;
+		audioSourceEnabled = memberAudioEnabled = allowSpeak;
 		isMemberActive = active;
 	}
 
@@ -191,12 +192,13 @@ public class VoiceChatMember : MonoBehaviour
 	/// </summary>
 	public void UpdateAudioEnabled()
 	{
-		SetAudioEnabled(audioSourceEnabled);
+		SetAudioEnabled(memberAudioEnabled);
 	}
 
 	public void SetAudioEnabled(bool voiceChatEnabled)
 	{
-		// The global voice chat setting overrides the per-member flag.
+		// The global setting overrides the per-member flag; the flag is kept for UpdateAudioEnabled.
+		memberAudioEnabled = voiceChatEnabled;
 		voiceChatEnabled = voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled;
 
 		// Skipping when unchanged avoids rebuilding the clip and cutting audio already queued.

@@ -110,6 +110,31 @@ public class OnlineTests
 		Assert.Contains("Panels: MultiplayerPanel, TitlePanel", bob.Show());
 	}
 
+	/// <summary>Bob leaves while he is presented and Carl joins: Carl's presentation runs its full time.</summary>
+	[Fact]
+	public void LeavingDuringThePresentationDoesNotCutTheNextOne()
+	{
+		TestGame.NewSteamFolder();
+		var ann = new GameInstance(1, "Ann");
+		var bob = new GameInstance(2, "Bob");
+		var carl = new GameInstance(3, "Carl");
+		GameInstance.Run(1, ann, bob, carl);
+		ann.Execute("call MultiplayerScene.QuickPlay");
+		GameInstance.Run(3, ann, bob, carl);
+		bob.Execute("call MultiplayerScene.QuickPlay");
+		for (int i = 0; i < 30 && !ann.Show().Split('\n')[0].Contains("OpponentPanel_2"); i++)
+			GameInstance.Run(0.1f, ann, bob, carl);
+		GameInstance.Run(0.3f, ann, bob, carl);
+		bob.Execute("call MultiplayerScene.LeaveLobby");
+		GameInstance.Run(0.3f, ann, bob, carl);
+		carl.Execute("call MultiplayerScene.QuickPlay");
+		for (int i = 0; i < 30 && !ann.Show().Split('\n')[0].Contains("OpponentPanel_2"); i++)
+			GameInstance.Run(0.1f, ann, bob, carl);
+		GameInstance.Run(2.4f, ann, bob, carl);
+		Assert.Contains("OpponentPanel_2", ann.Show().Split('\n')[0]);
+		Assert.Contains("Opponent2Name: Carl", ann.Show());
+	}
+
 	[Fact]
 	public void QuickPlayJoinsOnlyLobbiesOfItsEdition()
 	{

@@ -69,6 +69,20 @@ public class OptionsTests
 		Assert.DoesNotContain("ApplyPanel", TestGame.Show());
 	}
 
+	/// <summary>A panel without a resolution changer saves a toggle at once.</summary>
+	[Fact]
+	public void WithoutAResolutionChangerAToggleIsSavedAtOnce()
+	{
+		TestGame.NewSteamFolder();
+		StartGame();
+		ShowOptions();
+		var options = Object.FindObjectOfType<OptionsPanel>();
+		options.resChanger = null;
+		options.TurnMusicOff();
+		Restart();
+		Assert.Contains("MusicOn: Music: off", ShowOptions());
+	}
+
 	[Fact]
 	public void ResetAsksTwiceBeforeItClearsTheSkill()
 	{
