@@ -1,2 +1,0 @@
-using Steamworks;
-using UnityEngine;
