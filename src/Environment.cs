@@ -141,8 +141,7 @@ public class Environment : MonoBehaviour
 			usedTree.transform.localScale = Vector3.one;
 		}
 
-		TreeManager tM = usedTree.GetComponent<TreeManager>();
-		treeManager.Add(tM);
+		treeManager.Add(usedTree.GetComponent<TreeManager>());
 	}
 
 	public void SelfDestroy()

@@ -59,7 +59,7 @@ using System.Collections.Generic;
         // Getters
         //
 		int GetIntUserStat (StatisticID stat);
-		long GetIntGloblStat (StatisticID stat);
+		long GetIntGlobalStat (StatisticID stat);
 
         //
         // Setters

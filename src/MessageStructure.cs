@@ -113,7 +113,7 @@ public class PlayerDiedMessage : BaseServerMessage
     public override void Write(System.IO.BinaryWriter writer)
     {
         base.Write(writer);
-        writer.Write((ulong)this.steamID);
+        writer.Write(this.steamID);
         writer.Write((byte)this.deadType);
         writer.Write((byte)direction.Length);
         writer.Write(direction);

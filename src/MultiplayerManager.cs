@@ -315,7 +315,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 	}
 
 	private int currentRound;
-	private int[] playerWins = new int[8];
+	private int[] playerWins = new int[MAX_PLAYERS];
 	private List<bool> myWinLoseStreak = new List<bool>();
 	private List<int> myScoresStreak = new List<int>();
 	
@@ -339,7 +339,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 
 		this.lobbyMemberByIds = new Dictionary<int, ulong>();
 
-		for (var i = 0; i < 8; i++)
+		for (var i = 0; i < MAX_PLAYERS; i++)
 		{
 			this.lobbyMemberByIds.Add(i, 0);
 		}
@@ -414,11 +414,9 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
             {
                 var opp = this.GetLobbyMemberById(i);
 
-                var oppLumber = 0;
                 if (opp != null && !opp.isDead)
                 {
-                    oppLumber = opp.lumberId;
-                    this.multiplayerScene.SetUpLumberJack(oppLumber, i, false, false);
+                    this.multiplayerScene.SetUpLumberJack(opp.lumberId, i, false, false);
                 }
             }
 			
@@ -564,9 +562,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 			if (deadCount > 0)
 			{
 				var usedIds = new List<int>();
-				var len = deadCount;
-
-				for (var i = 0; i < len; i++)
+				for (var i = 0; i < deadCount; i++)
 				{
 					var member = new LobbyMember();
 					member.isDead = true;
@@ -609,7 +605,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 		
 		this.multiplayerScene.ResetValidAvatars();
 
-		for (var i = 0; i < 8; i++)
+		for (var i = 0; i < MAX_PLAYERS; i++)
 		{
 			if (this.lobbyMemberByIds.ContainsKey(i))
 			{
@@ -954,10 +950,10 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 		return this.steamNetwork.GetLobbyByIndex(id);
 	}
 
-	public LobbyMember GetLobbyMember(ulong streamId)
+	public LobbyMember GetLobbyMember(ulong steamId)
 	{
-		if (this.lobbyMembers.ContainsKey(streamId))
-			return this.lobbyMembers[streamId];
+		if (this.lobbyMembers.ContainsKey(steamId))
+			return this.lobbyMembers[steamId];
 		
 		return null;
 	}
@@ -1032,7 +1028,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 			this.lastMessageReceiveTime = Time.unscaledTime;
 		}
 		
-		if (this.clientState == ClientState.Playing && Time.unscaledTime - this.lastPlayerUpdate > 0.016666668f && this.directions.Count > 0)
+		if (this.clientState == ClientState.Playing && Time.unscaledTime - this.lastPlayerUpdate > 1f / 60f && this.directions.Count > 0)
 		{
 			this.lastPlayerUpdate = Time.unscaledTime;
 			var message = new PlayerUpdateMessage(this.directions.ToArray(), this.strengths.ToArray());
@@ -1057,9 +1053,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 			}
 		}
 		
-		var stateIsLobbyOwnerAndWaitingForOponet = this.clientState == ClientState.WaitingForOponent;
-		
-		if (stateIsLobbyOwnerAndWaitingForOponet && this.PlayerCount >= 4 && this.currentRound == 0 && this.steamNetwork.GetNumLobbyMembers() + this.deadMembers.Count == this.PlayerCount - 1 && this.CheckIsOneMissing())
+		if (this.clientState == ClientState.WaitingForOponent && this.PlayerCount >= 4 && this.currentRound == 0 && this.steamNetwork.GetNumLobbyMembers() + this.deadMembers.Count == this.PlayerCount - 1 && this.CheckIsOneMissing())
 		{
 			this.StartTimer(LobbyTimerType.Wait);
 		}
@@ -1230,27 +1224,27 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 					case TimbermanNetworkMessage.PlayerUpdate:
 						if (this.clientState == ClientState.Playing || this.clientState == ClientState.WaitingForEnd)
 						{
-							var ret2 = BaseServerMessage.ReadMessage<PlayerUpdateMessage>(packData);
-							this.multiplayerScene.UpdateLumberJack(playerId, ret2);
+							var updateMessage = BaseServerMessage.ReadMessage<PlayerUpdateMessage>(packData);
+							this.multiplayerScene.UpdateLumberJack(playerId, updateMessage);
 						}
 						break;
 
 					case TimbermanNetworkMessage.PlayerDead:
 					    if (this.clientState == ClientState.Playing || this.clientState == ClientState.WaitingForEnd)
 						{
-						    var ret2 = BaseServerMessage.ReadMessage<PlayerDiedMessage>(packData);
-						    var deadMember = this.GetLobbyMember(ret2.steamID);
+						    var diedMessage = BaseServerMessage.ReadMessage<PlayerDiedMessage>(packData);
+						    var deadMember = this.GetLobbyMember(diedMessage.steamID);
 						    if (deadMember != null)
 						    {
 						        var deadPlayerId = deadMember.playerId;
 						        if (Platform.Current.AllowDebug)
 						        {
-						            Debug.Log("TimbermanNetworkMessage.PlayerDead: " + ret2.deadType + " playerId: " + deadPlayerId + " = " + ret2.direction.Length);
+						            Debug.Log("TimbermanNetworkMessage.PlayerDead: " + diedMessage.deadType + " playerId: " + deadPlayerId + " = " + diedMessage.direction.Length);
 						        }
-						        this.multiplayerScene.UpdateLumberJackDied(playerId, ret2);
+						        this.multiplayerScene.UpdateLumberJackDied(playerId, diedMessage);
 
-						        this.multiplayerScene.LumberjackDied(deadPlayerId, ret2.deadType);
-						        this.OnLumberjackDied(deadPlayerId, ret2.deadType);
+						        this.multiplayerScene.LumberjackDied(deadPlayerId, diedMessage.deadType);
+						        this.OnLumberjackDied(deadPlayerId, diedMessage.deadType);
 						    }
 						}
 						break;
@@ -1363,12 +1357,9 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 			{
 				var opp = this.GetLobbyMemberById(i);
 				
-				var oppLumber = 0;
-				
 				if (opp != null && !opp.isDead)
 				{
-					oppLumber = opp.lumberId;	
-					this.multiplayerScene.SetUpLumberJack(oppLumber, i, false, false);
+					this.multiplayerScene.SetUpLumberJack(opp.lumberId, i, false, false);
 				}
 			}
 		}
@@ -1431,7 +1422,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 	private void ResetWins()
 	{
         this.currentRound = 0;
-        this.playerWins = new int[8];
+        this.playerWins = new int[MAX_PLAYERS];
 		this.myScoresStreak.Clear();
 		this.myWinLoseStreak.Clear();
 		GameEngine.Instance.ResetPoints();
@@ -2643,13 +2634,11 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 			var playerId = opp.playerId;
 			
 	        multiplayerScene.ChangeStatusMsg(" ");
-			var rank = opp.rank;
-			var skill = opp.skill;
 
 			GameEngine.Instance.DismissPanel(PanelId.LobbyPanel);
 			
 			var panelId = GameEngine.Instance.IsMultiForFour ? playerId : 2;
-			multiplayerScene.OpponentPanel(panelId).UpdateInfo(rank, skill, opp.name, this.multiplayerScene.GetPlayerAvatarTexture(opp.playerId));
+			multiplayerScene.OpponentPanel(panelId).UpdateInfo(opp.rank, opp.skill, opp.name, this.multiplayerScene.GetPlayerAvatarTexture(opp.playerId));
 			multiplayerScene.OpponentPanel(panelId).StartPresentation(opponentId);
 			multiplayerScene.RefreshPlayerFrame(playerId, IsPlayerLobbyOwner(playerId));
 		}
@@ -2681,7 +2670,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 
 	private void StopAllPresentationCoroutines()
 	{
-		for (var i = 1; i < 8; i++)
+		for (var i = 1; i < MAX_PLAYERS; i++)
 		{
             this.multiplayerScene.OpponentPanel(i).StopWaitingForOpponentData();
             this.multiplayerScene.OpponentPanel(i).StopPresentation();
@@ -3293,7 +3282,7 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 				this.clientState = ClientState.Died;
 
 				var alivePlayer = 0;
-				for (var i = 0; i < 8; i++)
+				for (var i = 0; i < MAX_PLAYERS; i++)
 				{
 					if (!GameEngine.Instance.IsPlayerDead(i) && IsMemberValid(i))
 					{
@@ -3433,11 +3422,11 @@ public class MultiplayerManager : MonoBehaviour, INetworkClient, INetworkReceive
 						firstLobby = foundLobby;
 					}
 					
-                    var prevOpponentS = this.steamNetwork.GetLobbyData(foundLobby, "SteamID");
-                    ulong prevOpponentU = 0;
-                    ulong.TryParse(prevOpponentS, out prevOpponentU);
+                    var lobbyOwnerText = this.steamNetwork.GetLobbyData(foundLobby, "SteamID");
+                    ulong lobbyOwnerId = 0;
+                    ulong.TryParse(lobbyOwnerText, out lobbyOwnerId);
 
-                    if (!GameEngine.Instance.IsMultiForFour && prevOpponent > 0 && prevOpponentU != prevOpponent)
+                    if (!GameEngine.Instance.IsMultiForFour && prevOpponent > 0 && lobbyOwnerId != prevOpponent)
                     {
                         break;
                     }

@@ -353,7 +353,7 @@ public class MultiplayerScene : MonoBehaviour {
             else
             {
                 statusMsg.maxWidth = 10f;
-                Vector3 pos = new Vector3(6.5f, GameEngine.TimbermillMode == TimbermillGameMode.None ? 3 : 3, -1);
+                Vector3 pos = new Vector3(6.5f, 3, -1);
                 statusMsg.transform.localPosition = pos;
             }
         }
@@ -606,8 +606,7 @@ public class MultiplayerScene : MonoBehaviour {
     {
         if (!GameEngine.Instance.IsMultiForFour)
         {
-            int retVal = playerId == 0 ? 0 : 3;
-            return retVal;
+            return playerId == 0 ? 0 : 3;
         }
         else
         {

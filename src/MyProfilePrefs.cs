@@ -196,8 +196,7 @@ public class MyProfilePrefs
                 System.Security.Cryptography.ICryptoTransform decryptor = _algorithm.CreateDecryptor();
                 // Skips the 5 header bytes. A wrong key or a corrupt file throws here and is
                 // caught below.
-                byte[] betterData = decryptor.TransformFinalBlock(data, 5, data.Length - 5);
-                data = betterData;
+                data = decryptor.TransformFinalBlock(data, 5, data.Length - 5);
             }
 
             MemoryStream memoryStream = new MemoryStream(data);

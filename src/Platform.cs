@@ -27,10 +27,7 @@ public class Platform : MonoBehaviour {
         // Keeps the object across scene loads so the cached _platform reference stays valid.
         DontDestroyOnLoad(platform);
 
-        IPlatform returnVal = null;
-        returnVal = platform.AddComponent<SteamPlatform>();
-
-        return returnVal;
+        return platform.AddComponent<SteamPlatform>();
     }
 
 	public static void Initialize() {

@@ -16,7 +16,7 @@ public class SteamAchievementsStats {
     protected CallResult<LeaderboardFindResult_t> m_LeaderboardFindResult;
     protected CallResult<LeaderboardScoresDownloaded_t> m_LeaderboardScoresDownloaded;
 
-    protected SteamLeaderboard_t[] leaderboards = new SteamLeaderboard_t[4];
+    protected SteamLeaderboard_t[] leaderboards = new SteamLeaderboard_t[(int) LeaderboardID.Count];
 
     protected SteamPlatform steamPlatform;
 
@@ -56,21 +56,21 @@ public class SteamAchievementsStats {
     private void InitStats() {
         m_localStatistics = new List<Statistic_t>();
 		// Other methods index these lists by (int)StatisticID. That index matches the list
-		// position only when chop_count is 0, and ids from 6 upward have no entry.
-		for (int i = (int) StatisticID.chop_count; i < 6; i++) {
+		// position only when chop_count is 0, and Count itself has no entry.
+		for (int i = (int) StatisticID.chop_count; i < (int) StatisticID.Count; i++) {
 			m_localStatistics.Add (new Statistic_t(Statistic_t.StatType.Int, (StatisticID) i));
 		}
 
         m_globalStatistics = new List<Statistic_t>();
-        for(int i = (int) StatisticID.chop_count; i < 6; i++) {
+        for(int i = (int) StatisticID.chop_count; i < (int) StatisticID.Count; i++) {
             m_globalStatistics.Add(new Statistic_t(Statistic_t.StatType.GlobalInt, (StatisticID) i));
         }
     }
 
     private void InitAchievements() {
-        int a = Enum.GetNames(typeof(AchievementID)).Length;
+        int achievementCount = Enum.GetNames(typeof(AchievementID)).Length;
         m_Achievements = new List<Achievement_t>();
-        for (int i = 0; i < a; i++) {
+        for (int i = 0; i < achievementCount; i++) {
             // Achievement API names come from the enum index; for example, index 3 gives
             // "NEW_ACHIEVEMENT_1_3". These names must match the ones registered with the service.
             // Display name and description stay empty until user stats are received.
@@ -207,7 +207,7 @@ public class SteamAchievementsStats {
         leaderboardFindIndex++;
         // Four lookups match the length of the leaderboards array. Boards are searched one at a
         // time, and the next lookup is scheduled through steamPlatform after a short delay.
-        if (leaderboardFindIndex < 4) {
+        if (leaderboardFindIndex < (int) LeaderboardID.Count) {
             steamPlatform.Invoke("FindNextLeaderboards", 0.02f);
         } else {
             if (Platform.Current.AllowDebug) {
@@ -276,11 +276,10 @@ public class SteamAchievementsStats {
 
                 // GetStat refreshes each cached global stat. A failure is only logged, and the
                 // caller is still answered with true.
-                foreach (var pair in m_globalStatistics) {
-					var stat = pair.GetStat();
-					if(!stat) {
+                foreach (var statistic in m_globalStatistics) {
+					if(!statistic.GetStat()) {
 						if(Platform.Current.AllowDebug) {
-							Debug.LogWarningFormat("Failed receive stat {0}", pair.id.ToString());
+							Debug.LogWarningFormat("Failed receive stat {0}", statistic.id.ToString());
 						}
 					}
 
@@ -314,8 +313,8 @@ public class SteamAchievementsStats {
 
 
 				// Reloads each cached local stat from the service.
-				foreach(var pair in m_localStatistics) {
-					var stat = pair.GetStat();
+				foreach(var statistic in m_localStatistics) {
+					statistic.GetStat();
 				}
 
 				#region Get Achievements
@@ -461,7 +460,7 @@ public class SteamAchievementsStats {
 		}
 	}
 
-    public long GetIntGlboalStat(StatisticID stat) {
+    public long GetIntGlobalStat(StatisticID stat) {
         // Global values are only meaningful after a successful RequestGlobalStats result.
         return m_globalStatistics[(int) stat].longValue;
     }

@@ -256,10 +256,10 @@ public class SteamNetwork
 			byte[] avatarData = new byte[0];
 			if (friendAvatarID > 0) {
 
-				uint actualAvatarSize = ( 4 * ( (uint) avatarSize ) * (uint) avatarSize );
-				avatarData = new byte[ (int) actualAvatarSize ];
+				int actualAvatarSize = 4 * avatarSize * avatarSize;
+				avatarData = new byte[ actualAvatarSize ];
 
-				avatarRetval = SteamUtils.GetImageRGBA( friendAvatarID, avatarData, (int) actualAvatarSize );
+				avatarRetval = SteamUtils.GetImageRGBA( friendAvatarID, avatarData, actualAvatarSize );
 			}
 
 			if (avatarRetval) 

@@ -84,7 +84,7 @@ public class SteamPlatform : MonoBehaviour, IPlatform
 	}
 
 	void EnableTouchDebugger()  {
-		SceneTouch sceneTouch =  (SceneTouch) UnityEngine.Object.FindObjectOfType<SceneTouch> ();
+		SceneTouch sceneTouch =  FindObjectOfType<SceneTouch> ();
 		if (sceneTouch == null) return;
 
 		if (LaunchOptions.Instance.touchDebugger)
@@ -257,9 +257,9 @@ public class SteamPlatform : MonoBehaviour, IPlatform
 		return steamAchievementsStats.GetIntLocalStat (stat);
 	}
 
-	public long GetIntGloblStat (StatisticID stat)
+	public long GetIntGlobalStat (StatisticID stat)
 	{
-		return steamAchievementsStats.GetIntGlboalStat (stat);
+		return steamAchievementsStats.GetIntGlobalStat (stat);
 	}
 
 	public void SetStatsInt (StatisticID statID, int value, bool send = true)

@@ -56,7 +56,7 @@ public class StripeManagerMultiFour : StripeManagerMulti
       int points = GameEngine.Instance.GetPlayerPoints(i);
       // The stripe shows how far a player trails the leader across a 22-point window: 11 behind
       // gives 0.5, 22 or more pins it to the begin marker.
-      float f = Mathf.InverseLerp(0.0f, 22.0f, (float)(bestScore - points));
+      float f = Mathf.InverseLerp(0.0f, 22.0f, bestScore - points);
       if(GameEngine.Instance.IsPlayerDead(i))
       {
         f = 1.0f;

@@ -43,13 +43,11 @@ public class WarmupPanel : MonoBehaviour
 				SetActive( Text.RoundNumber, true);
 				SetActive( Text.Countdown, false);
 				SetActive( Text.GO, false);
-				// Index 1 is Text.RoundNumber; texts must follow the Text enum order.
-				texts[1].Text = val.ToString();
+				texts[(int)Text.RoundNumber].Text = val.ToString();
 			break;
 			case State.Countdown:
 				SetActive( Text.Countdown, true);
-				// Index 2 is Text.Countdown.
-				texts[2].Text = val.ToString();
+				texts[(int)Text.Countdown].Text = val.ToString();
 				GameEngine.Instance.PlayCountdown(val);
 			break;
 			case State.GO:
