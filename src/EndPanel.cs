@@ -129,21 +129,21 @@ public class EndPanel : MonoBehaviour
                     scoreTexts[idx].Color = ws;
                     winTexts[idx].Color = wc;
 
-                    int del = 0;
+                    int label = 0;
                     if (idx == 0)
                     {
-                        del = 1;
+                        label = 1;
                     }
                     else if (idx == 3)
                     {
-                        del = 2;
+                        label = 2;
                     }
 
-                    winLoseTexts[del].gameObject.SetActive(true);
+                    winLoseTexts[label].gameObject.SetActive(true);
 
-                    winLoseTexts[del].Text = winPlayerId == i ? winString : loseString;
+                    winLoseTexts[label].Text = winPlayerId == i ? winString : loseString;
 
-                    winLoseTexts[del].Color = ws;
+                    winLoseTexts[label].Color = ws;
                 }
             }
             if (GameEngine.Instance.mode == GameMode.NetworkMultiplayer)

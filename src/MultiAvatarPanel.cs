@@ -97,12 +97,12 @@ public class MultiAvatarPanel : MonoBehaviour
 
         // Icons show only when this slot allows voice chat, the global setting is on, and the slot
         // holds a player.
-        bool state1 = voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled && containsValidPlayer;
+        bool iconsShown = voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled && containsValidPlayer;
 
 		voiceChatWave1.SetActive(false);
 		voiceChatWave2.SetActive(false);
 		
-		if(state1)
+		if(iconsShown)
 		{
             voiceChatParent.SetActive(true);
             voiceChatOn.SetActive(false);
@@ -122,23 +122,23 @@ public class MultiAvatarPanel : MonoBehaviour
         if (voiceChatIndicator == null)
             return;
 
-        bool state1 = state && voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled && containsValidPlayer;
-        voiceChatIndicator.SetActive(state1);
+        bool shown = state && voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled && containsValidPlayer;
+        voiceChatIndicator.SetActive(shown);
     }
 
 	public void SetVoiceChatListening(bool state)
 	{
 		// On shows while a player is speaking, Off shows when chat is usable but silent, and both
 		// hide when chat is unusable.
-		bool state1 = voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled && containsValidPlayer;
-		bool state2 = state && state1;
+		bool chatUsable = voiceChatEnabled && GameEngine.Instance.VoiceChatEnabled && containsValidPlayer;
+		bool speaking = state && chatUsable;
         
-		if (state2)
+		if (speaking)
 		{
 			voiceChatOn.SetActive(state);
 			voiceChatOff.SetActive(!state);
 		}
-		else if (state1)
+		else if (chatUsable)
 		{
 			voiceChatOn.SetActive(false);
 			voiceChatOff.SetActive(true);
@@ -397,30 +397,30 @@ public class MultiAvatarPanel : MonoBehaviour
 		if (isLeft == false)
         {
 			// Clamped at 0.01 so a zero scale cannot cause a divide by zero.
-			float scaleRoots = Mathf.Max(avatarRank.transform.lossyScale.x, 0.01f);
-			float scale = 1f / scaleRoots;
+			float worldScale = Mathf.Max(avatarRank.transform.lossyScale.x, 0.01f);
+			float scale = 1f / worldScale;
 
 			Bounds b = avatarRank.GetComponent<Renderer>().bounds;
-			Transform avSkT = avatarSkill.transform.parent;
-			Vector3 pos = avSkT.transform.localPosition;
-			pos.x = -0.14f + b.size.x * scale + 0.8f * scaleRoots;
-			avSkT.transform.localPosition = pos;
+			Transform skillParent = avatarSkill.transform.parent;
+			Vector3 pos = skillParent.transform.localPosition;
+			pos.x = -0.14f + b.size.x * scale + 0.8f * worldScale;
+			skillParent.transform.localPosition = pos;
 
             b = avatarName.GetComponent<Renderer>().bounds;
             pos = voiceChatParent.transform.position;
-            pos.x = b.max.x + 1 * scaleRoots;
+            pos.x = b.max.x + 1 * worldScale;
             voiceChatParent.transform.position = pos;
 
             // The voice icon is flipped with a negative x scale on the left side so its waves
             // point away from the name.
-            Vector3 sclae = voiceChatParent.transform.localScale;
-            sclae.x = 1;
-            voiceChatParent.transform.localScale = sclae;
+            Vector3 iconScale = voiceChatParent.transform.localScale;
+            iconScale.x = 1;
+            voiceChatParent.transform.localScale = iconScale;
         }
 		else
         {
-			float scaleRoots = Mathf.Max(avatarRank.transform.lossyScale.x, 0.01f);
-			float scale = 1f / scaleRoots;
+			float worldScale = Mathf.Max(avatarRank.transform.lossyScale.x, 0.01f);
+			float scale = 1f / worldScale;
 
 			float posX = avatarRank.transform.localPosition.x;
 
@@ -428,7 +428,7 @@ public class MultiAvatarPanel : MonoBehaviour
 			// plus a gap is subtracted.
 			Bounds b = avatarRank.GetComponent<Renderer>().bounds;			
 			posX -= b.size.x * scale;
-            posX -= 0.4f * scaleRoots;
+            posX -= 0.4f * worldScale;
 
 			Vector3 pos = playerRank.transform.localPosition;
 			pos.x = posX;
@@ -436,8 +436,8 @@ public class MultiAvatarPanel : MonoBehaviour
 
 			b = playerRank.GetComponent<Renderer>().bounds;
 			posX -= b.size.x * scale;
-            posX -= 0.4f * scaleRoots;
-            posX -= 0.2f * scaleRoots;
+            posX -= 0.4f * worldScale;
+            posX -= 0.2f * worldScale;
 
 			pos = avatarSkill.transform.localPosition;
 			pos.x = posX;
@@ -445,7 +445,7 @@ public class MultiAvatarPanel : MonoBehaviour
 
 			b = avatarSkill.GetComponent<Renderer>().bounds;
 			posX -= b.size.x * scale;
-            posX -= 0.4f * scaleRoots;
+            posX -= 0.4f * worldScale;
 
 			pos = playerSkill.transform.localPosition;
 			pos.x = posX;
@@ -453,12 +453,12 @@ public class MultiAvatarPanel : MonoBehaviour
 
             b = avatarName.GetComponent<Renderer>().bounds;
             pos = voiceChatParent.transform.position;
-            pos.x = b.min.x - 1 * scaleRoots;
+            pos.x = b.min.x - 1 * worldScale;
             voiceChatParent.transform.position = pos;
 
-            Vector3 sclae = voiceChatParent.transform.localScale;
-            sclae.x = -1;
-            voiceChatParent.transform.localScale = sclae;
+            Vector3 iconScale = voiceChatParent.transform.localScale;
+            iconScale.x = -1;
+            voiceChatParent.transform.localScale = iconScale;
 		}
     }
 

@@ -422,12 +422,12 @@ public class MultiplayerScene : MonoBehaviour {
     /// </summary>
     public void IncreaseMatchWinCountInRow()
     {
-        int currentBack = MyProfilePrefs.GetInt(PrefsKey_CurrentMatchWinsInRow, 0) + 1;
-        MyProfilePrefs.SetInt(PrefsKey_CurrentMatchWinsInRow, currentBack);
-        int bestBack = MyProfilePrefs.GetInt(PrefsKey_BestMatchWinsInRow, 0);
-        if(currentBack > bestBack)
+        int current = MyProfilePrefs.GetInt(PrefsKey_CurrentMatchWinsInRow, 0) + 1;
+        MyProfilePrefs.SetInt(PrefsKey_CurrentMatchWinsInRow, current);
+        int best = MyProfilePrefs.GetInt(PrefsKey_BestMatchWinsInRow, 0);
+        if(current > best)
         {
-            MyProfilePrefs.SetInt(PrefsKey_BestMatchWinsInRow, currentBack);
+            MyProfilePrefs.SetInt(PrefsKey_BestMatchWinsInRow, current);
         }
     }
 
@@ -441,12 +441,12 @@ public class MultiplayerScene : MonoBehaviour {
     /// </summary>
     public void IncreaseRoundWinCountInRow()
     {
-        int currentBack = MyProfilePrefs.GetInt(PrefsKey_CurrentRundWinsInRow, 0) + 1;
-        MyProfilePrefs.SetInt(PrefsKey_CurrentRundWinsInRow, currentBack);
-        int bestBack = MyProfilePrefs.GetInt(PrefsKey_BestRundWinsInRow, 0);
-        if (currentBack > bestBack)
+        int current = MyProfilePrefs.GetInt(PrefsKey_CurrentRundWinsInRow, 0) + 1;
+        MyProfilePrefs.SetInt(PrefsKey_CurrentRundWinsInRow, current);
+        int best = MyProfilePrefs.GetInt(PrefsKey_BestRundWinsInRow, 0);
+        if (current > best)
         {
-            MyProfilePrefs.SetInt(PrefsKey_BestRundWinsInRow, currentBack);
+            MyProfilePrefs.SetInt(PrefsKey_BestRundWinsInRow, current);
         }
     }
 
@@ -490,17 +490,17 @@ public class MultiplayerScene : MonoBehaviour {
         {
             if (playerWins[i] >= 3)
             {
-                bool isPlayerAndHasTheMostWins = false;
+                bool isTied = false;
 
                 for (int j = 0; j < playerWins.Length; j++)
                 {
                     if (j != i && playerWins[i] == playerWins[j])
                     {
-                        isPlayerAndHasTheMostWins = true;
+                        isTied = true;
                         break;
                     }
                 }
-                if (isPlayerAndHasTheMostWins == false)
+                if (isTied == false)
                 {
                     isGameEnd = true;
                     break;

@@ -331,72 +331,70 @@ public class OptionsPanel : MonoBehaviour
     /// </summary>
     public void UpdateButtons(bool hoverAudio = false)
 	{
-		UIButton toChange = this.turnAudioOffButton;
+		UIButton audioButton = this.turnAudioOffButton;
 		
 		if (!this.audioOn)
-			toChange = this.turnAudioOnButton;
+			audioButton = this.turnAudioOnButton;
 			
-		this.turnMusicOnButton.gamepadCompass.nextDown = toChange.gameObject;
-		this.turnMusicOffButton.gamepadCompass.nextDown = toChange.gameObject;
-		this.backButton.gamepadCompass.nextLeft = toChange.gameObject;
-		toChange.gamepadCompass.nextLeft = this.resetButton.gameObject;
-		this.resetButton.gamepadCompass.nextRight = toChange.gameObject;
+		this.turnMusicOnButton.gamepadCompass.nextDown = audioButton.gameObject;
+		this.turnMusicOffButton.gamepadCompass.nextDown = audioButton.gameObject;
+		this.backButton.gamepadCompass.nextLeft = audioButton.gameObject;
+		audioButton.gamepadCompass.nextLeft = this.resetButton.gameObject;
+		this.resetButton.gamepadCompass.nextRight = audioButton.gameObject;
 
-		UIButton toChange2 = this.turnMusicOffButton;
+		UIButton musicButton = this.turnMusicOffButton;
 
 		if (!this.musicOn)
-			toChange2 = this.turnMusicOnButton;
+			musicButton = this.turnMusicOnButton;
 	
-		this.turnAudioOnButton.gamepadCompass.nextUp = toChange2.gameObject;
-		this.turnAudioOffButton.gamepadCompass.nextUp = toChange2.gameObject;
-		toChange2.gamepadCompass.nextLeft = this.resetButton.gameObject;
-		this.resetButton.gamepadCompass.nextUp = toChange2.gameObject;
+		this.turnAudioOnButton.gamepadCompass.nextUp = musicButton.gameObject;
+		this.turnAudioOffButton.gamepadCompass.nextUp = musicButton.gameObject;
+		musicButton.gamepadCompass.nextLeft = this.resetButton.gameObject;
+		this.resetButton.gamepadCompass.nextUp = musicButton.gameObject;
 
-		UIButton searchButton = this.windownedButton[0];
+		UIButton windowedButton = this.windownedButton[0];
 
 		if (this.resChanger != null && !this.resChanger.IsWindowned)
-			searchButton = this.windownedButton[1];
+			windowedButton = this.windownedButton[1];
 
-		UIButton finalButton = this.searchMultiButton[0];
+		UIButton searchButton = this.searchMultiButton[0];
 
 		if (!this.searchMulti)
-			finalButton = this.searchMultiButton[1];
+			searchButton = this.searchMultiButton[1];
 
-		finalButton.gamepadCompass.nextUp = searchButton.gameObject;
-		finalButton.gamepadCompass.nextDown = toChange2.gameObject;
-		searchButton.gamepadCompass.nextDown = finalButton.gameObject;
-
-		searchButton.gamepadCompass.nextDown = finalButton.gameObject;
-		toChange2.gamepadCompass.nextUp = finalButton.gameObject;
+		searchButton.gamepadCompass.nextUp = windowedButton.gameObject;
+		searchButton.gamepadCompass.nextDown = musicButton.gameObject;
+		windowedButton.gamepadCompass.nextDown = searchButton.gameObject;
+		musicButton.gamepadCompass.nextUp = searchButton.gameObject;
 
 		// Falls back to the second resolution button, or to none when both are hidden; that also
 		// picks the panel's default hover target.
-		UIButton realButton = this.resButtons[0];
+		UIButton resolutionButton = this.resButtons[0];
 
-		if (realButton.controlState == UIButton.CONTROL_STATE.HIDE)
+		if (resolutionButton.controlState == UIButton.CONTROL_STATE.HIDE)
 		{
 			if (this.resButtons[1].controlState != UIButton.CONTROL_STATE.HIDE)
 			{
-				realButton = this.resButtons[1];
+				resolutionButton = this.resButtons[1];
 			}
 			else
 			{
-				realButton = null;
+				resolutionButton = null;
 			}
 		}
 
-		if (realButton != null)
+		if (resolutionButton != null)
 		{
-			realButton.gamepadCompass.nextDown = searchButton.gameObject;
-			searchButton.gamepadCompass.nextUp = realButton.gameObject;
-			this.backButton.gamepadCompass.nextDown = realButton.gameObject;
-			this.optionsPanel.buttonToHover = realButton.gameObject;
+			resolutionButton.gamepadCompass.nextDown = windowedButton.gameObject;
+			windowedButton.gamepadCompass.nextUp = resolutionButton.gameObject;
+			this.backButton.gamepadCompass.nextDown = resolutionButton.gameObject;
+			this.optionsPanel.buttonToHover = resolutionButton.gameObject;
 		}
 		else
 		{
-			searchButton.gamepadCompass.nextUp = this.backButton.gameObject;
-			this.backButton.gamepadCompass.nextDown = searchButton.gameObject;
-			this.optionsPanel.buttonToHover = searchButton.gameObject;
+			windowedButton.gamepadCompass.nextUp = this.backButton.gameObject;
+			this.backButton.gamepadCompass.nextDown = windowedButton.gameObject;
+			this.optionsPanel.buttonToHover = windowedButton.gameObject;
 		}
 
 		// When the partner button is hidden, left and right links are cleared so focus can't move
@@ -427,19 +425,19 @@ public class OptionsPanel : MonoBehaviour
 		// straight to Back.
 		if (this.applyButton.controlState == UIButton.CONTROL_STATE.HIDE)
 		{
-			toChange.gamepadCompass.nextDown = this.backButton.gameObject;
-			this.backButton.gamepadCompass.nextUp = toChange.gameObject;
+			audioButton.gamepadCompass.nextDown = this.backButton.gameObject;
+			this.backButton.gamepadCompass.nextUp = audioButton.gameObject;
 			this.resetButton.gamepadCompass.nextDown = this.backButton.gameObject;
 
 			if (hoverAudio)
-				UIGamepadManager.instance.HoverFocusTo(toChange.gameObject, false);
+				UIGamepadManager.instance.HoverFocusTo(audioButton.gameObject, false);
 		}
 		else
 		{
-			toChange.gamepadCompass.nextDown = this.applyButton.gameObject;
+			audioButton.gamepadCompass.nextDown = this.applyButton.gameObject;
 			this.backButton.gamepadCompass.nextUp = this.applyButton.gameObject;
 			this.backButton.gamepadCompass.nextLeft = this.applyButton.gameObject;
-			this.applyButton.gamepadCompass.nextUp = toChange.gameObject;
+			this.applyButton.gamepadCompass.nextUp = audioButton.gameObject;
 			this.resetButton.gamepadCompass.nextDown = this.applyButton.gameObject;
 		}
 	}
